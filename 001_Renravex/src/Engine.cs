@@ -213,7 +213,7 @@ namespace Renravex
             else if (!string.IsNullOrEmpty(o.Cookies)) a.AddRange(new[] { "--cookies", o.Cookies });
         }
 
-        static void Get(string url, string dest, Action<int> progress)
+        internal static void Get(string url, string dest, Action<int> progress)
         {
             HttpWebRequest w = (HttpWebRequest)WebRequest.Create(url);
             w.UserAgent = "ZennoVex/2.0";

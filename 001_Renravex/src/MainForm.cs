@@ -140,7 +140,7 @@ namespace Renravex {
             // older than 24 hours triggers a quiet update; otherwise queued items start at once.
             // Setup itself calls Pump when it finishes.
             if (!Engine.Ready()) RunSetup(false, false);
-            else if (Settings.LastVersion != Theme.Version || (DateTime.Now - Settings.ToolsChecked).TotalHours >= 24) RunSetup(true, true);
+            else if (Settings.LastVersion != AppVersion.Text || (DateTime.Now - Settings.ToolsChecked).TotalHours >= 24) RunSetup(true, true);
             else Pump();
         }
 
@@ -319,7 +319,7 @@ namespace Renravex {
                 Padding = new Padding(14, 0, 0, 0) };
             speed = new Label { TextAlign = ContentAlignment.MiddleRight, ForeColor = Theme.Mint, BackColor = Theme.Panel,
                 Dock = DockStyle.Right, Width = 300, Padding = new Padding(0, 0, 8, 0) };
-            var version = new Label { Text = "v" + Theme.Version, TextAlign = ContentAlignment.MiddleRight,
+            var version = new Label { Text = "v" + AppVersion.Text, TextAlign = ContentAlignment.MiddleRight,
                 ForeColor = Theme.Muted, BackColor = Theme.Panel, Dock = DockStyle.Right, Width = 70,
                 Padding = new Padding(0, 0, 14, 0) };
             sb.Controls.Add(status);
@@ -574,7 +574,7 @@ namespace Renravex {
                         Url = link, Title = link, Direct = direct, Folder = dlg.Folder, Quality = dlg.Quality,
                         Playlist = dlg.Playlist, Added = DateTime.Now, State = dlg.Later ? State.Paused : State.Queued,
                         Category = direct ? Files.CategoryOf(new Uri(link).AbsolutePath)
-                            : (Engine.IsGallery(link) ? Category.Image : (dlg.Quality == "mp3" ? Category.Audio : Category.Video))
+                            : (Engine.IsGallery(link) ? Category.Image : (dlg.Quality == "mp3" ? Category.Music : Category.Video))
                     });
                     // A profile link accepted by IsTikTokProfile also gets a second item flagged
                     // Photos for the profile's images, except when only audio is asked for.
@@ -1065,7 +1065,7 @@ namespace Renravex {
                         if (manual) {
                             status.Text = L.T("រួចរាល់", "Ready");
                             if (error != "") Warn(L.T("ពិនិត្យ Update មិនបាន — សូមពិនិត្យអ៊ីនធឺណិត\n\n", "Could not check for updates — please check the internet\n\n") + error, "Update");
-                            else Warn(L.T("អ្នកកំពុងប្រើជំនាន់ថ្មីបំផុត ", "You have the latest version ") + Theme.Version, "Update");
+                            else Warn(L.T("អ្នកកំពុងប្រើជំនាន់ថ្មីបំផុត ", "You have the latest version ") + AppVersion.Text, "Update");
                         }
                         return;
                     }
@@ -1139,9 +1139,9 @@ namespace Renravex {
             menu.Line();
             menu.Add(L.T("ព័ត៌មានលម្អិត (Log)", "Log"), ShowLog, true);
             menu.Add(L.T("អំពីកម្មវិធី", "About"), () => Warn(L.T(
-                "ZennoVex " + Theme.Version + "\nក្រុមហ៊ុន Renravex ឯ.ក / Renravex Co., Ltd.\nrenravex.example" +
+                "ZennoVex " + AppVersion.Text + "\nក្រុមហ៊ុន Renravex ឯ.ក / Renravex Co., Ltd.\nrenravex.example" +
                 "\n\nប្រើ yt-dlp, gallery-dl, FFmpeg និង Deno" + (Engine.ToolVersions() == "" ? "" : "\n" + Engine.ToolVersions()),
-                    "ZennoVex " + Theme.Version + "\nRenravex Co., Ltd.\nrenravex.example" +
+                    "ZennoVex " + AppVersion.Text + "\nRenravex Co., Ltd.\nrenravex.example" +
                     "\n\nUses yt-dlp, gallery-dl, FFmpeg and Deno" + (Engine.ToolVersions() == "" ? "" : "\n" + Engine.ToolVersions())), L.T("អំពីកម្មវិធី", "About")), true);
             menu.Show(Cursor.Position);
         }
@@ -1152,7 +1152,7 @@ namespace Renravex {
         /// so we show it once per run and offer the folder.
         /// </summary>
         void CheckExtension(string ext) {
-            Version v, min = new Version(Theme.Version);
+            Version v, min = new Version(AppVersion.Text);
             // Stale means the reported version is missing, cannot be parsed, or is lower than the
             // app's: "2.7.1" against "2.8" warns, while "2.8.1" does not.
             bool stale = !Version.TryParse(ext, out v) || v < min;
@@ -1163,14 +1163,14 @@ namespace Renravex {
             ShowWindow();
             int answer = Msg.Ask(this,
                 L.T("Extension ក្នុង Browser ជាជំនាន់ចាស់", "The browser extension is out of date"),
-                L.T("Extension ក្នុង Browser របស់អ្នកជាជំនាន់ " + (ext == "" ? "ចាស់" : ext) + " ប៉ុន្តែកម្មវិធីជា " + Theme.Version + "។ " +
+                L.T("Extension ក្នុង Browser របស់អ្នកជាជំនាន់ " + (ext == "" ? "ចាស់" : ext) + " ប៉ុន្តែកម្មវិធីជា " + AppVersion.Text + "។ " +
                     "ដោយសារបែបនេះ ប៊ូតុងទាញយកលើ Feed និង Login ពី Browser មិនដំណើរការ។\n\n" +
                     "វិធី Update (ម្តងប៉ុណ្ណោះ)៖\n" +
                     "1. បើក edge://extensions (ឬ chrome://extensions)\n" +
                     "2. ចុច Remove លើ ZennoVex ចាស់\n" +
                     "3. ចុច \"Load unpacked\" ហើយជ្រើសថត៖\n    " + folder + "\n    (ចុចប៊ូតុងខាងក្រោម ដើម្បីបើកថតនេះ)\n" +
                     "4. Refresh ទំព័រ Instagram (F5)",
-                    "The extension in your browser is version " + (ext == "" ? "(old)" : ext) + " but the app is " + Theme.Version + ". " +
+                    "The extension in your browser is version " + (ext == "" ? "(old)" : ext) + " but the app is " + AppVersion.Text + ". " +
                     "Because of that the download button on feeds and the browser login do not work.\n\n" +
                     "To update it (once):\n" +
                     "1. Open edge://extensions (or chrome://extensions)\n" +
@@ -1239,7 +1239,7 @@ namespace Renravex {
                     settingUp = false;
                     // Only a successful run records the version and time, so a failed run repeats
                     // at the next start.
-                    if (error == null) { Settings.LastVersion = Theme.Version; Settings.ToolsChecked = DateTime.Now; dirty = true; }
+                    if (error == null) { Settings.LastVersion = AppVersion.Text; Settings.ToolsChecked = DateTime.Now; dirty = true; }
                     if (error != null) status.Text = L.T("Update ឧបករណ៍មិនបាន៖ ", "Tool update failed: ") + error;
                     else if (updated.Count > 0) status.Text = L.T("បាន Update៖ ", "Updated: ") + string.Join(", ", updated.ToArray()) + " ✔";
                     else status.Text = isUpdate ? L.T("ឧបករណ៍ទាំងអស់ជាជំនាន់ថ្មីបំផុតហើយ ✔", "All tools are up to date ✔") : L.T("ឧបករណ៍រួចរាល់ ✔", "Tools ready ✔");

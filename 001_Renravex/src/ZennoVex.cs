@@ -489,6 +489,18 @@ class UpdateDialog : Dark {
     private readonly Btn later;
     private readonly UpdateInfo update;
 
+    public UpdateDialog(UpdateInfo update)
+        : base(L.T("មាន Update ថ្មី", "An update is available"), "ZennoVex " + update.Version, 560, 420) {
+        this.update = update;
+        Say(L.T("ជំនាន់ថ្មី ", "New version ") + update.Version + L.T(" (ជំនាន់បច្ចុប្បន្ន ", " (you have ") + AppVersion.Text + ")", 24, 84, Width - 48, true);
+        Input(24, 116, Width - 48, (update.Notes ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n"), 180).Box.ReadOnly = true;
+        status = Say(update.Required ? L.T("Update នេះចាំបាច់ ដើម្បីបន្តប្រើកម្មវិធី", "This update is required to keep using the app") : "", 24, 310, Width - 48, false);
+        status.ForeColor = Theme.Orange;
+        go = Footer(L.T("Update ឥឡូវ", "Update now"), 150, Start);
+        later = Footer(L.T("ពេលក្រោយ", "Later"), 120, delegate { DialogResult = DialogResult.Cancel; }, false);
+        Ready();
+    }
+
     /// <summary>
     /// Starts the installer download once; both buttons stay disabled until it either succeeds or
     /// fails.
@@ -629,7 +641,7 @@ class LoginDialog : Dark {
         status = Say("", 24, 216, w, false);
         status.ForeColor = Theme.Mint;
 
-        window = Button("", 24, 252, w, delegate { StartWindow(site); });
+        window = Button(L.T("Login ក្នុងផ្ទាំងកម្មវិធី", "Log in in an app window"), 24, 252, w, delegate { StartWindow(site); });
 
         // The cookie file's write time as the dialog opens; DateTime.MinValue when it does not
         // exist yet, so any file written later counts as new.

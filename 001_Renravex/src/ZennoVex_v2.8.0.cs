@@ -12,7 +12,7 @@ namespace Renravex
 {
     // ------------------------------ MODELS ------------------------------
     public enum State { Queued, Active, Paused, Done, Failed }
-    public enum Category { Video, Music, Image, Document, Program, Archive, Other }
+    public enum Category { Video, Music, Image, Document, Program, Archive, Other, All }
 
     // ------------------------------ DIALOGS ------------------------------
     internal class LicenseInfoDialog : Dark {
@@ -21,6 +21,28 @@ namespace Renravex
         /// confirm.
         /// </summary>
         public bool Removed;
+
+        public LicenseInfoDialog(LicenseInfo info)
+            : base("License", L.T("License របស់កុំព្យូទ័រនេះ", "The license of this computer"), 560, 400) {
+            int w = Width - 48;
+            int left = License.DaysLeft(info);
+            string[][] rows = {
+                new[] { "License Key", License.IsTrial(info) ? L.T("សាកល្បងឥតគិតថ្លៃ", "Free trial") : info.Key },
+                new[] { L.T("ឈ្មោះ", "Customer"), info.Customer },
+                new[] { L.T("ផុតកំណត់", "Expires"), info.Expires + (left < 0 ? "" : L.T("  (នៅសល់ " + left + " ថ្ងៃ)", "  (" + left + " days left)")) },
+                new[] { L.T("លេខកុំព្យូទ័រ", "Computer ID"), info.Machine },
+            };
+            int y = 84;
+            foreach (string[] row in rows) {
+                Say(row[0], 24, y, 150, true);
+                Say(row[1], 184, y, w - 160, false).ForeColor = Theme.Ink;
+                y += 34;
+            }
+            Button(L.T("ទិញ / បន្ត License", "Buy / renew a license"), 24, 236, 250, delegate { Buy(info); }, true);
+            Footer(L.T("យល់ព្រម", "OK"), 120, Confirm);
+            Footer(L.T("ដក License ចេញ", "Remove license"), 170, delegate { RemoveLicense(info); }, false);
+            Ready();
+        }
 
         void Confirm() {
             DialogResult = DialogResult.OK;

@@ -1,0 +1,96 @@
+// Shared by the tests: a private data folder for the whole run, English texts, and ways to reach
+// what the program keeps private (its handlers, its dialogs' buttons) as a person at the screen would.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace Renravex.Tests
+{
+    static class Kit
+    {
+        public static readonly string Home = Path.Combine(Path.GetTempPath(), "renravex-tests-" + Guid.NewGuid().ToString("N"));
+
+        static Kit()
+        {
+            // Mono takes LocalApplicationData and the user profile from these, so nothing of the
+            // person running the tests is read or written.
+            Directory.CreateDirectory(Home);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+            Environment.SetEnvironmentVariable("HOME", Home);
+            L.En = true;
+        }
+
+        /// <summary>Touch first in every test class, before the program's static folders are read.</summary>
+        public static void Init() { }
+
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        public static object Call(object target, string method, params object[] args)
+        {
+            Type t = target as Type ?? target.GetType();
+            MethodInfo m = t.GetMethods(Any).First(x => x.Name == method && x.GetParameters().Length == args.Length);
+            try { return m.Invoke(target is Type ? null : target, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        public static T Get<T>(object target, string field)
+        {
+            Type t = target as Type ?? target.GetType();
+            for (; t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(field, Any);
+                if (f != null) return (T)f.GetValue(target is Type ? null : target);
+            }
+            throw new MissingFieldException(field);
+        }
+
+        /// <summary>Raises Click on a control the way a mouse click does.</summary>
+        public static void Click(Control c) { Call(c, "OnClick", EventArgs.Empty); }
+
+        public static Btn Button(Control form, string text)
+        {
+            return All(form).OfType<Btn>().First(b => b.Text == text);
+        }
+
+        public static System.Collections.Generic.IEnumerable<Control> All(Control c)
+        {
+            foreach (Control x in c.Controls) { yield return x; foreach (Control y in All(x)) yield return y; }
+        }
+
+        /// <summary>
+        /// Runs act on the next dialog of type T once it is on screen, as a person would answer it;
+        /// then closes it with Cancel if act left it open.
+        /// </summary>
+        public static void OnDialog<T>(Action<T> act) where T : Form
+        {
+            Timer t = new Timer { Interval = 50 };
+            t.Tick += delegate
+            {
+                T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form == null) return;
+                t.Dispose();
+                act(form);
+                if (form.Visible && form.Modal && form.DialogResult == DialogResult.None) form.DialogResult = DialogResult.Cancel;
+            };
+            t.Start();
+        }
+
+        /// <summary>Answers the next question box with the button showing text.</summary>
+        public static void Answer(string text) { OnDialog<Msg>(m => Click(Button(m, text))); }
+
+        /// <summary>Pumps the UI thread until done holds or the time runs out.</summary>
+        public static bool Wait(Func<bool> done, int ms = 10000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            while (!done())
+            {
+                if (DateTime.Now > end) return false;
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+            return true;
+        }
+    }
+}
