@@ -1,0 +1,89 @@
+// Job 20: downloads.json in Store.Dir, as MainForm loads it at start and saves it after changes.
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Renravex.Tests
+{
+    public class StoreTests : IDisposable
+    {
+        readonly string json, history;
+
+        public StoreTests()
+        {
+            Kit.Init();
+            json = Path.Combine(Store.Dir, "downloads.json");
+            history = Path.Combine(Store.Dir, "history.tsv");
+            Dispose();
+            Directory.CreateDirectory(Store.Dir);
+        }
+
+        public void Dispose()
+        {
+            foreach (string f in new[] { json, json + ".bad", json + ".tmp", history }) File.Delete(f);
+        }
+
+        [Fact]
+        public void Store_SavesAndLoadsTheListWithRunningItemsPaused()
+        {
+            DateTime added = new DateTime(2024, 5, 6, 7, 8, 9, 123, DateTimeKind.Local);
+            Data d = new Data();
+            d.Settings.Folder = "/downloads/here";
+            d.Settings.Parallel = 3;
+            d.Items.Add(new Item { Url = "https://x/a.zip", Title = "a", State = State.Active, Added = added, PartPath = "/p/a.zip.part", Size = 5 });
+            d.Items.Add(new Item { Url = "https://x/b", State = State.Done, Category = Category.Music, Parent = "g1" });
+            Store.Save(d);
+            Assert.False(File.Exists(json + ".tmp"));
+
+            Data back = Store.Load();
+            Assert.Equal("/downloads/here", back.Settings.Folder);
+            Assert.Equal(3, back.Settings.Parallel);
+            Assert.Equal(d.Items.Select(i => i.Id), back.Items.Select(i => i.Id));
+            Item a = back.Items[0], b = back.Items[1];
+            Assert.Equal(State.Paused, a.State);
+            Assert.Equal(added, a.Added);
+            Assert.Equal(DateTimeKind.Local, a.Added.Kind);
+            Assert.Equal("/p/a.zip.part", a.PartPath);
+            Assert.Equal(5, a.Size);
+            Assert.Equal(State.Done, b.State);
+            Assert.Equal(Category.Music, b.Category);
+            Assert.Equal("g1", b.Parent);
+        }
+
+        [Fact]
+        public void Store_ImportsOldHistoryOnlyWhenThereIsNoList()
+        {
+            string file = Path.Combine(Kit.Home, "song.mp3");
+            File.WriteAllText(file, "12345");
+            File.WriteAllLines(history, new[] {
+                "2023-01-02 10:00\t" + file, "not a date\t" + file, "2023-01-02\t/no/such/file.mp3", "one field only", "" });
+
+            Data d = Store.Load();
+            Assert.Equal(2, d.Items.Count);
+            Item i = d.Items[0];
+            Assert.Equal(new DateTime(2023, 1, 2, 10, 0, 0), i.Added);
+            Assert.Equal(DateTime.MinValue, d.Items[1].Added);
+            Assert.Equal(file, i.FilePath);
+            Assert.Equal("song.mp3", i.Title);
+            Assert.Equal(Kit.Home, i.Folder);
+            Assert.Equal(State.Done, i.State);
+            Assert.Equal(100, i.Percent);
+            Assert.Equal(5, i.Size);
+            Assert.Equal(Category.Music, i.Category);
+
+            Store.Save(d);
+            Assert.Equal(2, Store.Load().Items.Count);
+        }
+
+        [Fact]
+        public void Store_KeepsACorruptListAsBadAndStartsEmpty()
+        {
+            File.WriteAllText(json, "{\"Items\": [ {\"Url\": ");
+            Data d = Store.Load();
+            Assert.Empty(d.Items);
+            Assert.Equal(2, d.Settings.Parallel);
+            Assert.Equal("{\"Items\": [ {\"Url\": ", File.ReadAllText(json + ".bad"));
+        }
+    }
+}
