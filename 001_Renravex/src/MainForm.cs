@@ -236,7 +236,8 @@ namespace Renravex {
                 // The browser's suggested name is reduced to its file-name part and sanitised;
                 // when that leaves nothing, the URL serves as the title and its path decides the
                 // category.
-                string name = Files.SafeName(Path.GetFileName(S("filename")));
+                string name = Path.GetFileName(S("filename"));
+                if (name != "") name = Files.SafeName(name);
                 Item i = new Item {
                     Url = url, Title = name != "" ? name : url, Direct = true,
                     Folder = Settings.Folder, Added = DateTime.Now, State = State.Queued,
