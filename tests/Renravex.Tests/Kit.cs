@@ -23,6 +23,8 @@ namespace Renravex.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
             Environment.SetEnvironmentVariable("HOME", Home);
             L.En = true;
+            // Mono keeps the user registry under the real home whatever HOME says; this moves it here.
+            typeof(Microsoft.Win32.Registry).Assembly.GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, Path.Combine(Home, ".mono", "registry"));
         }
 
         /// <summary>Touch first in every test class, before the program's static folders are read.</summary>
@@ -45,6 +47,17 @@ namespace Renravex.Tests
             {
                 FieldInfo f = t.GetField(field, Any);
                 if (f != null) return (T)f.GetValue(target is Type ? null : target);
+            }
+            throw new MissingFieldException(field);
+        }
+
+        public static void Set(object target, string field, object value)
+        {
+            Type t = target as Type ?? target.GetType();
+            for (; t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(field, Any);
+                if (f != null) { f.SetValue(target is Type ? null : target, value); return; }
             }
             throw new MissingFieldException(field);
         }
