@@ -754,6 +754,7 @@ namespace Renravex {
             if (answer != 0 && answer != 1) return;
             // Running workers are stopped before their files are touched or the items removed.
             Pause(items);
+            table.SelectAll(false);
             foreach (var i in items) {
                 if (answer == 1) {
                     foreach (string f in new[] { i.FilePath, i.PartPath }) {
@@ -769,7 +770,6 @@ namespace Renravex {
                 }
                 data.Items.Remove(i);
             }
-            table.SelectAll(false);
             Changed();
         }
 
@@ -956,9 +956,9 @@ namespace Renravex {
 
         /// <summary>Saves the language and offers to restart the app so every screen is rebuilt in the new language.</summary>
         void SetLanguage(bool en) {
+            L.Save(en);
             // Returns early when the chosen language is already in use.
             if (en == L.En) return;
-            L.Save(en);
             AskRestart();
         }
 

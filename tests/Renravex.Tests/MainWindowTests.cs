@@ -25,7 +25,7 @@ namespace Renravex.Tests
         static string LicenceFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZennoVex", "license.dat");
         static string LanguageFile => Path.Combine(Store.Dir, "language.txt");
         readonly string dir = Path.Combine(Kit.Home, Guid.NewGuid().ToString("N"));
-        readonly Web web = new Web();
+        readonly Site web = new Site();
         readonly IWebProxy proxy = WebRequest.DefaultWebProxy;
         MainForm form;
         Timer net;
@@ -363,6 +363,7 @@ namespace Renravex.Tests
             Ask(() => Pick(RowMenu(0), "Delete..."), "Delete files too");
             Assert.Equal(new[] { run }, Items);
             Assert.Contains("shell32.dll", Kit.Get<StringBuilder>(form, "log").ToString());
+            Assert.StartsWith("Could not delete the file: ", Status);
             Assert.True(File.Exists(a.FilePath));
             Click(0);
             Tool("Resume");
@@ -517,6 +518,8 @@ namespace Renravex.Tests
             Assert.StartsWith("ប្តូរភាសា: ", Ask(() => Help("ភាសាខ្មែរ"), "ពេលក្រោយ").Single());
             Assert.Equal("km", File.ReadAllText(LanguageFile));
             Assert.True(L.En);
+            Help("English");
+            Assert.Equal("en", File.ReadAllText(LanguageFile));
         }
 
         // ---- the window, as a person reaches it ----
@@ -684,7 +687,7 @@ namespace Renravex.Tests
     }
 
     /// <summary>The maker's server and the download sites, on this machine: /slow/ sends a little and then waits.</summary>
-    sealed class Web : IDisposable
+    sealed class Site : IDisposable
     {
         readonly HttpListener http = new HttpListener();
         readonly ManualResetEvent end = new ManualResetEvent(false);
@@ -692,7 +695,7 @@ namespace Renravex.Tests
         readonly List<string> asked = new List<string>();
         public string[] Asked { get { lock (asked) return asked.ToArray(); } }
 
-        public Web()
+        public Site()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
