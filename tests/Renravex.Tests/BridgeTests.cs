@@ -21,7 +21,6 @@ namespace Renravex.Tests
         const int Port = 47615;
         /// <summary>The window that gets the bridge's messages, as MainForm.Startup joins them.</summary>
         static MainForm app;
-        static bool listening;
         /// <summary>What Bridge.Send gave, and how long it took, before the app listened.</summary>
         static bool hungAnswer, noneAnswer;
         static long hungMs, noneMs;
@@ -29,43 +28,32 @@ namespace Renravex.Tests
         public BridgeTests() { Web.Init(); }
 
         /// <summary>
-        /// Bridge.Listen binds its port once per process, so the run listens once. Other copies of
-        /// the program (other test runs on this machine) may hold the port: wait until it is free,
-        /// and start again when another copy took it before Listen did.
+        /// Bridge.Listen binds its port once per process, so Kit calls this first of all, before any
+        /// main window's Startup could listen: Send is tried against a copy that takes the
+        /// connection and never answers, then against none, and then the run listens for good.
         /// </summary>
-        static void Listen()
+        internal static void Listen()
         {
-            string probe = Guid.NewGuid().ToString("N");
-            bool mine = false;
-            DateTime end = DateTime.Now.AddMinutes(10);
-            while (!listening)
+            TcpListener hung = new TcpListener(IPAddress.Loopback, Port);
+            hung.Start();
+            Stopwatch t = Stopwatch.StartNew();
+            Task<bool> send = Task.Run(() => Bridge.Send("{\"type\":\"show\"}", 1500));
+            hungAnswer = !send.Wait(6000) || send.Result;
+            hungMs = t.ElapsedMilliseconds;
+            hung.Stop();
+            t.Restart();
+            noneAnswer = Bridge.Send("{\"type\":\"show\"}", 1500);
+            noneMs = t.ElapsedMilliseconds;
+            Bridge.Listen(m =>
             {
-                TcpListener hung = new TcpListener(IPAddress.Loopback, Port);
-                try { hung.Start(); }
-                catch (SocketException) { Assert.True(DateTime.Now < end, "port " + Port + " stays taken"); System.Threading.Thread.Sleep(50); continue; }
-                // A first copy that takes the connection and never answers, then none at all.
-                Stopwatch t = Stopwatch.StartNew();
-                Task<bool> send = Task.Run(() => Bridge.Send("{\"type\":\"show\"}", 1500));
-                hungAnswer = !send.Wait(6000) || send.Result;
-                hungMs = t.ElapsedMilliseconds;
-                hung.Stop();
-                t.Restart();
-                noneAnswer = Bridge.Send("{\"type\":\"show\"}", 1500);
-                noneMs = t.ElapsedMilliseconds;
-                Bridge.Listen(m =>
-                {
-                    if (m.ContainsKey("probe") && (string)m["probe"] == probe) mine = true;
-                    MainForm f = app;
-                    if (f != null) Kit.Call(f, "Ui", (Action)(() => Kit.Call(f, "FromBrowser", m)));
-                });
-                listening = Bridge.Send("{\"type\":\"ping\",\"probe\":\"" + probe + "\"}", 3000) && mine;
-            }
+                MainForm f = app;
+                if (f != null) Kit.Call(f, "Ui", (Action)(() => Kit.Call(f, "FromBrowser", m)));
+            });
         }
 
         [Fact]
         public void SendShowsTheRunningAppOrFailsInTime()
         {
-            Listen();
             Assert.False(hungAnswer);
             Assert.InRange(hungMs, 1000, 4000);
             Assert.False(noneAnswer);
@@ -127,7 +115,6 @@ namespace Renravex.Tests
         [Fact]
         public void BrowserMessagesReachTheApp()
         {
-            Listen();
             InstaLogin.Logout();
             app = Web.Main();
             // A schedule holds the queue, so the items stay as the browser sent them.

@@ -41,45 +41,6 @@ namespace Renravex.Tests
         public bool Finish() { return Until(() => Ok != null); }
     }
 
-    /// <summary>An HttpListener on 127.0.0.1 that hands each request to handle on its own thread.</summary>
-    sealed class Web : IDisposable
-    {
-        readonly HttpListener listener = new HttpListener();
-        public readonly string Url;
-        public readonly List<string> Ranges = new List<string>();
-
-        public Web(Action<HttpListenerContext> handle)
-        {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-            free.Stop();
-            listener.Prefixes.Add(Url);
-            listener.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    for (;;)
-                    {
-                        HttpListenerContext c = listener.GetContext();
-                        lock (Ranges) Ranges.Add(c.Request.Headers["Range"]);
-                        new Thread(() => { try { handle(c); c.Response.Close(); } catch (Exception) { } }) { IsBackground = true }.Start();
-                    }
-                }
-                catch (Exception) { }
-            }) { IsBackground = true }.Start();
-        }
-
-        public static void Send(HttpListenerResponse r, byte[] b, int from, int to)
-        {
-            r.OutputStream.Write(b, from, to - from);
-            r.OutputStream.Flush();
-        }
-
-        public void Dispose() { try { listener.Close(); } catch (Exception) { } }
-    }
-
     public class DirectDownloadTests : IDisposable
     {
         readonly string dir = Path.Combine(Kit.Home, "direct-" + Guid.NewGuid().ToString("N"));
@@ -97,12 +58,12 @@ namespace Renravex.Tests
         public void Direct_WritesPartFileThenRenamesItToTheUrlName()
         {
             byte[] body = Body(200000);
-            using (Web web = new Web(c =>
+            using (Server web = new Server(c =>
             {
                 c.Response.ContentLength64 = body.Length;
-                Web.Send(c.Response, body, 0, 1000);
+                Server.Send(c.Response, body, 0, 1000);
                 gate.Wait(20000);
-                Web.Send(c.Response, body, 1000, body.Length);
+                Server.Send(c.Response, body, 1000, body.Length);
             }))
             {
                 Item item = Direct(web.Url + "files/my%20file.zip");
@@ -126,10 +87,10 @@ namespace Renravex.Tests
         [Fact]
         public void Direct_NameComesFromTitleThenContentDispositionAndATakenNameIsMadeUnique()
         {
-            using (Web web = new Web(c =>
+            using (Server web = new Server(c =>
             {
                 if (c.Request.Url.Query.Contains("cd")) c.Response.AddHeader("Content-Disposition", "attachment; filename=\"Q3:report.pdf\"");
-                Web.Send(c.Response, new byte[] { 1, 2, 3 }, 0, 3);
+                Server.Send(c.Response, new byte[] { 1, 2, 3 }, 0, 3);
             }))
             {
                 string[] names = {
@@ -158,13 +119,13 @@ namespace Renravex.Tests
         {
             byte[] body = Body(300000);
             const int first = 100000;
-            using (Web web = new Web(c =>
+            using (Server web = new Server(c =>
             {
                 string range = c.Request.Headers["Range"];
                 if (range == null)
                 {
                     c.Response.ContentLength64 = body.Length;
-                    Web.Send(c.Response, body, 0, first);
+                    Server.Send(c.Response, body, 0, first);
                     gate.Wait(20000);
                     return;
                 }
@@ -172,7 +133,7 @@ namespace Renravex.Tests
                 c.Response.StatusCode = 206;
                 c.Response.AddHeader("Content-Range", "bytes " + from + "-" + (body.Length - 1) + "/" + body.Length);
                 c.Response.ContentLength64 = body.Length - from;
-                Web.Send(c.Response, body, from, body.Length);
+                Server.Send(c.Response, body, from, body.Length);
             }))
             {
                 Item item = Direct(web.Url + "big.iso");
@@ -206,11 +167,11 @@ namespace Renravex.Tests
         public void Direct_ShortBodyFailsAndAResumeThatGetsTheWholeFileStartsOver()
         {
             byte[] body = Body(1000);
-            using (Web web = new Web(c =>
+            using (Server web = new Server(c =>
             {
                 c.Response.ContentLength64 = body.Length;
-                if (c.Request.Headers["Range"] != null) { Web.Send(c.Response, body, 0, body.Length); return; }
-                Web.Send(c.Response, body, 0, 500);
+                if (c.Request.Headers["Range"] != null) { Server.Send(c.Response, body, 0, body.Length); return; }
+                Server.Send(c.Response, body, 0, 500);
                 c.Response.Abort();
             }))
             {

@@ -23,11 +23,15 @@ namespace Renravex.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
             Environment.SetEnvironmentVariable("HOME", Home);
             L.En = true;
+            BridgeTests.Listen();
             // Mono keeps the user registry under the real home whatever HOME says; this moves it here.
             typeof(Microsoft.Win32.Registry).Assembly.GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, Path.Combine(Home, ".mono", "registry"));
         }
 
-        /// <summary>Touch first in every test class, before the program's static folders are read.</summary>
+        /// <summary>
+        /// Touch first in every test class, before the program's static folders are read, and not in a
+        /// method that names Store: Mono sets up Store's folder when it compiles such a method.
+        /// </summary>
         public static void Init() { }
 
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;

@@ -689,44 +689,26 @@ namespace Renravex.Tests
     /// <summary>The maker's server and the download sites, on this machine: /slow/ sends a little and then waits.</summary>
     sealed class Site : IDisposable
     {
-        readonly HttpListener http = new HttpListener();
         readonly ManualResetEvent end = new ManualResetEvent(false);
-        public readonly string Url;
+        readonly Server server;
         readonly List<string> asked = new List<string>();
+        public string Url { get { return server.Url; } }
         public string[] Asked { get { lock (asked) return asked.ToArray(); } }
 
-        public Site()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
-            http.Prefixes.Add(Url);
-            http.Start();
-            new Thread(() =>
-            {
-                try { while (true) { HttpListenerContext c = http.GetContext(); new Thread(() => Serve(c)) { IsBackground = true }.Start(); } }
-                catch (Exception) { }
-            }) { IsBackground = true }.Start();
-        }
+        public Site() { server = new Server(Serve); }
 
         void Serve(HttpListenerContext c)
         {
-            try
-            {
-                string path = c.Request.Url.AbsolutePath;
-                lock (asked) asked.Add(path + " " + c.Request.Headers["Range"]);
-                byte[] body = Encoding.UTF8.GetBytes(path.EndsWith(".php") ? "{\"ok\":false,\"code\":\"not_found\"}" : "data");
-                bool slow = path.StartsWith("/slow/");
-                if (path.StartsWith("/missing/")) c.Response.StatusCode = 404;
-                c.Response.ContentLength64 = slow ? 1 << 20 : body.Length;
-                c.Response.OutputStream.Write(body, 0, body.Length);
-                if (slow) { c.Response.OutputStream.Flush(); end.WaitOne(); }
-                c.Response.Close();
-            }
-            catch (Exception) { }
+            string path = c.Request.Url.AbsolutePath;
+            lock (asked) asked.Add(path + " " + c.Request.Headers["Range"]);
+            byte[] body = Encoding.UTF8.GetBytes(path.EndsWith(".php") ? "{\"ok\":false,\"code\":\"not_found\"}" : "data");
+            bool slow = path.StartsWith("/slow/");
+            if (path.StartsWith("/missing/")) c.Response.StatusCode = 404;
+            c.Response.ContentLength64 = slow ? 1 << 20 : body.Length;
+            c.Response.OutputStream.Write(body, 0, body.Length);
+            if (slow) { c.Response.OutputStream.Flush(); end.WaitOne(); }
         }
 
-        public void Dispose() { end.Set(); http.Close(); }
+        public void Dispose() { end.Set(); server.Dispose(); }
     }
 }

@@ -8,15 +8,15 @@ namespace Renravex.Tests
 {
     public class StoreTests : IDisposable
     {
-        readonly string json, history;
+        // Properties, so that Mono reads Store's folder only after Kit.Init has moved it.
+        static string json { get { return Path.Combine(Store.Dir, "downloads.json"); } }
+        static string history { get { return Path.Combine(Store.Dir, "history.tsv"); } }
 
         public StoreTests()
         {
             Kit.Init();
-            json = Path.Combine(Store.Dir, "downloads.json");
-            history = Path.Combine(Store.Dir, "history.tsv");
             Dispose();
-            Directory.CreateDirectory(Store.Dir);
+            Directory.CreateDirectory(Path.GetDirectoryName(json));
         }
 
         public void Dispose()

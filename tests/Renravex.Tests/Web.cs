@@ -26,44 +26,25 @@ namespace Renravex.Tests
         static Web()
         {
             Kit.Init();
-            Base = "http://127.0.0.1:" + FreePort() + "/";
+            Base = new Server(Serve).Url;
             Api = Base + "api.php";
-            Down = "http://127.0.0.1:" + FreePort() + "/api.php";
-            HttpListener l = new HttpListener();
-            l.Prefixes.Add(Base);
-            l.Start();
-            new Thread(() => { while (true) { HttpListenerContext c = l.GetContext(); ThreadPool.QueueUserWorkItem(_ => Serve(c)); } }) { IsBackground = true }.Start();
-            Environment.SetEnvironmentVariable("RENRAVEX_LICENSE_URL", Api);
+            Down = "http://127.0.0.1:" + Server.FreePort() + "/api.php";
         }
 
-        public static void Init() { }
-
-        static int FreePort()
-        {
-            TcpListener t = new TcpListener(IPAddress.Loopback, 0);
-            t.Start();
-            int port = ((IPEndPoint)t.LocalEndpoint).Port;
-            t.Stop();
-            return port;
-        }
+        public static void Init() { Environment.SetEnvironmentVariable("RENRAVEX_LICENSE_URL", Api); }
 
         static void Serve(HttpListenerContext c)
         {
-            try
+            string name = c.Request.Url.AbsolutePath.Split('/').Last();
+            Action<HttpListenerResponse> page;
+            if (pages.TryGetValue(name, out page)) page(c.Response);
+            else if (name == "api.php")
             {
-                string name = c.Request.Url.AbsolutePath.Split('/').Last();
-                Action<HttpListenerResponse> page;
-                if (pages.TryGetValue(name, out page)) page(c.Response);
-                else if (name == "api.php")
-                {
-                    string form = new StreamReader(c.Request.InputStream).ReadToEnd();
-                    Asked.Enqueue(form);
-                    Send(c.Response, 200, "{\"ok\":false,\"code\":\"" + (form.StartsWith("action=trial&") ? "trial_off" : "not_found") + "\"}");
-                }
-                else Send(c.Response, 404, "not found");
+                string form = new StreamReader(c.Request.InputStream).ReadToEnd();
+                Asked.Enqueue(form);
+                Send(c.Response, 200, "{\"ok\":false,\"code\":\"" + (form.StartsWith("action=trial&") ? "trial_off" : "not_found") + "\"}");
             }
-            catch (Exception) { }
-            finally { try { c.Response.Close(); } catch (Exception) { } }
+            else Send(c.Response, 404, "not found");
         }
 
         public static void Send(HttpListenerResponse r, int status, string body)
@@ -155,5 +136,54 @@ namespace Renravex.Tests
             public Undo(Action undo) { this.undo = undo; }
             public void Dispose() { undo(); }
         }
+    }
+
+    /// <summary>An HttpListener on a free loopback port that hands each request to handle on its own thread.</summary>
+    sealed class Server : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        public readonly string Url;
+        public readonly List<string> Ranges = new List<string>();
+
+        public Server(Action<HttpListenerContext> handle)
+        {
+            Url = "http://127.0.0.1:" + FreePort() + "/";
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    for (;;)
+                    {
+                        HttpListenerContext c = listener.GetContext();
+                        lock (Ranges) Ranges.Add(c.Request.Headers["Range"]);
+                        new Thread(() =>
+                        {
+                            try { handle(c); } catch (Exception) { }
+                            finally { try { c.Response.Close(); } catch (Exception) { } }
+                        }) { IsBackground = true }.Start();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public static int FreePort()
+        {
+            TcpListener t = new TcpListener(IPAddress.Loopback, 0);
+            t.Start();
+            int port = ((IPEndPoint)t.LocalEndpoint).Port;
+            t.Stop();
+            return port;
+        }
+
+        public static void Send(HttpListenerResponse r, byte[] b, int from, int to)
+        {
+            r.OutputStream.Write(b, from, to - from);
+            r.OutputStream.Flush();
+        }
+
+        public void Dispose() { try { listener.Close(); } catch (Exception) { } }
     }
 }
