@@ -143,7 +143,7 @@ namespace Renravex
                 {
                     Item i = rows[n];
                     Rectangle r = new Rectangle(Px(8), n * h - top, Width - Px(16), h - Px(4));
-                    if (i.Checked) Theme.FillRound(g, Theme.Raised, r, Px(8));
+                    if (i.Checked) Theme.FillRound(g, Theme.Hover, r, Px(8));
                     else if (n == hover) Theme.FillRound(g, Theme.Panel, r, Px(8));
                     if (i.Checked) Theme.FillRound(g, Theme.Mint, new Rectangle(r.X, r.Y + Px(10), Px(3), r.Height - Px(20)), Px(1));
                     int indent = i.Parent != null ? Px(22) : 0;
