@@ -39,7 +39,7 @@ class AddDialog : Dark {
         int w = Width - 48, half = (w - 20) / 2;
 
         Say("Link", 24, 84, w, true);
-        links = Input(24, 112, w, (preset ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n"), 120);
+        links = Input(24, 112, w, preset, 120);
         links.Box.ScrollBars = ScrollBars.Vertical;
 
         Say(L.T("Folder រក្សាទុក", "Download folder"), 24, 246, w, true);

@@ -63,12 +63,15 @@ class Dark : Form {
         return c;
     }
 
-    /// <summary>A text field; taller than one line (38) makes it multi-line.</summary>
+    /// <summary>
+    /// A text field; taller than one line (38) makes it multi-line, with its text's line ends made
+    /// the ones a TextBox breaks at.
+    /// </summary>
     protected Field Input(int x, int y, int w, string text, int height) {
         Field f = new Field { Bounds = new Rectangle(x, y, w, height) };
         f.Box.Multiline = height > 38;
         f.Box.Font = Font;
-        f.Text = text ?? "";
+        f.Text = f.Box.Multiline ? (text ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n") : text ?? "";
         Controls.Add(f);
         return f;
     }

@@ -56,10 +56,9 @@ namespace Renravex
                     {
                         Dictionary<string, object> p = o as Dictionary<string, object>;
                         if (p == null) continue;
-                        Func<string, string> text = k => p.ContainsKey(k) && p[k] != null ? Convert.ToString(p[k]) : "";
                         fresh.Add(new PromoItem
                         {
-                            Title = text("title"), Text = text("text"), Url = text("url"),
+                            Title = Updater.Text(p, "title"), Text = Updater.Text(p, "text"), Url = Updater.Text(p, "url"),
                             Sidebar = p.ContainsKey("sidebar") && p["sidebar"] is bool && (bool)p["sidebar"]
                         });
                     }

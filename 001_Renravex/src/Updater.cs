@@ -46,21 +46,26 @@ namespace Renravex
             }
         }
 
+        /// <summary>A field of such a page as text, "" when it is missing or null.</summary>
+        internal static string Text(Dictionary<string, object> d, string key)
+        {
+            return d.ContainsKey(key) && d[key] != null ? Convert.ToString(d[key]) : "";
+        }
+
         /// <summary>Returns the newer version, or null when this one is current or the check failed.</summary>
         public static UpdateInfo Check()
         {
             try
             {
                 Dictionary<string, object> d = Json("update");
-                Func<string, string> text = k => d.ContainsKey(k) && d[k] != null ? Convert.ToString(d[k]) : "";
-                Version current = new Version(text("version"));
+                Version current = new Version(Text(d, "version"));
                 LastError = "";
                 if (current <= new Version(AppVersion.Text)) return null;
                 return new UpdateInfo
                 {
-                    Version = text("version"),
-                    Notes = text("notes"),
-                    Url = new Uri(new Uri(Page("update")), text("url")).AbsoluteUri,
+                    Version = Text(d, "version"),
+                    Notes = Text(d, "notes"),
+                    Url = new Uri(new Uri(Page("update")), Text(d, "url")).AbsoluteUri,
                     Required = d.ContainsKey("required") && d["required"] is bool && (bool)d["required"],
                 };
             }

@@ -493,7 +493,7 @@ class UpdateDialog : Dark {
         : base(L.T("មាន Update ថ្មី", "An update is available"), "ZennoVex " + update.Version, 560, 420) {
         this.update = update;
         Say(L.T("ជំនាន់ថ្មី ", "New version ") + update.Version + L.T(" (ជំនាន់បច្ចុប្បន្ន ", " (you have ") + AppVersion.Text + ")", 24, 84, Width - 48, true);
-        Input(24, 116, Width - 48, (update.Notes ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n"), 180).Box.ReadOnly = true;
+        Input(24, 116, Width - 48, update.Notes, 180).Box.ReadOnly = true;
         status = Say(update.Required ? L.T("Update នេះចាំបាច់ ដើម្បីបន្តប្រើកម្មវិធី", "This update is required to keep using the app") : "", 24, 310, Width - 48, false);
         status.ForeColor = Theme.Orange;
         go = Footer(L.T("Update ឥឡូវ", "Update now"), 150, Start);
