@@ -76,6 +76,8 @@ class AddDialog : Dark {
         if (Links.Count == 0) {
             Tell(L.T("រកមិនឃើញ Link ទេ — សូមដាក់ Link ដែលចាប់ផ្តើមដោយ http:// ឬ https://",
                      "No link found — paste a link that starts with http:// or https://"), Theme.Red);
+            // Matches no key, so the next edit's Preview clears the message.
+            probed = "";
             return;
         }
         Later = later;

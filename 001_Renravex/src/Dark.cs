@@ -50,11 +50,6 @@ class Dark : Form {
         try { int on = 1; Native.DwmSetWindowAttribute(handle, 20, ref on, 4); } catch (Exception) { }
     }
 
-    protected override void OnHandleCreated(EventArgs e) {
-        base.OnHandleCreated(e);
-        if (!Custom) TitleBar(Handle);
-    }
-
     protected Caption Say(string text, int x, int y, int w, bool bold) {
         Caption c = new Caption { Text = text, Bounds = new Rectangle(x, y, w, 24), BackColor = BackColor,
             Font = Theme.Font(bold ? 9.5f : 9f, bold ? FontStyle.Bold : FontStyle.Regular),

@@ -99,15 +99,13 @@ namespace Renravex
         }
     }
 
-    /// <summary>The services page: every promo as a card, the one under the pointer highlighted.</summary>
+    /// <summary>The services page: every promo as a card; a click opens its link.</summary>
     internal class ServicesView : Painted
     {
-        int hover = -1;
-
         public ServicesView()
         {
             BackColor = Theme.Back;
-            Promos.Changed += delegate { hover = -1; Invalidate(); };
+            Promos.Changed += delegate { Invalidate(); };
         }
 
         Rectangle Card(int i)
@@ -124,15 +122,6 @@ namespace Renravex
             return -1;
         }
 
-        protected override void OnMouseMove(MouseEventArgs e)
-        {
-            int h = At(e.Location);
-            if (h != hover) { hover = h; Invalidate(); }
-            Cursor = h >= 0 ? Cursors.Hand : Cursors.Default;
-        }
-
-        protected override void OnMouseLeave(EventArgs e) { hover = -1; Invalidate(); }
-
         protected override void OnMouseDown(MouseEventArgs e)
         {
             int i = At(e.Location);
@@ -143,7 +132,7 @@ namespace Renravex
         {
             base.OnPaint(e);
             int i = 0;
-            foreach (PromoItem p in Promos.All.ToList()) { PromoCard.Draw(e.Graphics, p, Card(i), S, i == hover, true); i++; }
+            foreach (PromoItem p in Promos.All.ToList()) { PromoCard.Draw(e.Graphics, p, Card(i), S, false, true); i++; }
         }
     }
 }

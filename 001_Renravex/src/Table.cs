@@ -1,9 +1,9 @@
 /*
  * The download list: one owner-drawn row per item with its category icon, title, size, progress,
  * status, speed and time left, and the date it was added. The rows shown are replaced as a whole by
- * SetRows; the selection is kept in Item.Checked, so it survives a rebuild for the items still
- * shown. Click selects, Ctrl adds, Shift extends, the wheel scrolls; double-click raises Opened and
- * right-click raises Menu at the point in the table's own coordinates.
+ * SetRows; the selection is kept in Item.Checked, so it survives a rebuild. Click selects, Ctrl
+ * adds, the wheel scrolls; double-click raises Opened and right-click raises Menu at the point in
+ * the table's own coordinates.
  */
 using System;
 using System.Collections.Generic;
@@ -16,7 +16,7 @@ namespace Renravex
     internal class Table : Painted
     {
         List<Item> rows = new List<Item>();
-        int top, hover = -1, anchor = -1;
+        int top;
 
         public event Action Changed;
         public event Action<Item> Opened;
@@ -36,20 +36,14 @@ namespace Renravex
 
         public void SetRows(IEnumerable<Item> items)
         {
-            List<Item> next = items.ToList();
-            bool lost = false;
-            foreach (Item i in rows.Except(next)) if (i.Checked) { i.Checked = false; lost = true; }
-            rows = next;
-            if (anchor >= rows.Count) anchor = -1;
+            rows = items.ToList();
             ScrollBy(0);
             Invalidate();
-            if (lost && Changed != null) Changed();
         }
 
         public void SelectAll(bool on)
         {
             foreach (Item i in rows) i.Checked = on;
-            anchor = -1;
             Invalidate();
             if (Changed != null) Changed();
         }
@@ -80,17 +74,9 @@ namespace Renravex
 
         protected override void OnMouseWheel(MouseEventArgs e)
         {
-            ScrollBy(-e.Delta / 120 * 3 * RowH);
+            ScrollBy(-e.Delta * 3 * RowH / 120);
             Invalidate();
         }
-
-        protected override void OnMouseMove(MouseEventArgs e)
-        {
-            int h = At(e.Location);
-            if (h != hover) { hover = h; Invalidate(); }
-        }
-
-        protected override void OnMouseLeave(EventArgs e) { hover = -1; Invalidate(); }
 
         protected override void OnMouseDown(MouseEventArgs e)
         {
@@ -99,19 +85,14 @@ namespace Renravex
             if (e.Button == MouseButtons.Right)
             {
                 if (i < 0) return;
-                if (!rows[i].Checked) { foreach (Item r in rows) r.Checked = false; rows[i].Checked = true; anchor = i; Picked(); }
+                if (!rows[i].Checked) { foreach (Item r in rows) r.Checked = false; rows[i].Checked = true; Picked(); }
                 if (Menu != null) Menu(e.Location);
                 return;
             }
             if (e.Button != MouseButtons.Left) return;
             if (i < 0) { if (!ModifierKeys.HasFlag(Keys.Control)) SelectAll(false); return; }
-            if (ModifierKeys.HasFlag(Keys.Shift) && anchor >= 0)
-            {
-                if (!ModifierKeys.HasFlag(Keys.Control)) foreach (Item r in rows) r.Checked = false;
-                for (int n = Math.Min(anchor, i); n <= Math.Max(anchor, i); n++) rows[n].Checked = true;
-            }
-            else if (ModifierKeys.HasFlag(Keys.Control)) { rows[i].Checked = !rows[i].Checked; anchor = i; }
-            else { foreach (Item r in rows) r.Checked = false; rows[i].Checked = true; anchor = i; }
+            if (ModifierKeys.HasFlag(Keys.Control)) rows[i].Checked = !rows[i].Checked;
+            else { foreach (Item r in rows) r.Checked = false; rows[i].Checked = true; }
             Picked();
         }
 
@@ -144,7 +125,6 @@ namespace Renravex
                     Item i = rows[n];
                     Rectangle r = new Rectangle(Px(8), n * h - top, Width - Px(16), h - Px(4));
                     if (i.Checked) Theme.FillRound(g, Theme.Hover, r, Px(8));
-                    else if (n == hover) Theme.FillRound(g, Theme.Panel, r, Px(8));
                     if (i.Checked) Theme.FillRound(g, Theme.Mint, new Rectangle(r.X, r.Y + Px(10), Px(3), r.Height - Px(20)), Px(1));
                     int indent = i.Parent != null ? Px(22) : 0;
                     Theme.Icon(g, i.Category.ToString().ToLowerInvariant(), r.X + Px(12) + indent, r.Y + (r.Height - Px(20)) / 2f, Px(20),
@@ -161,10 +141,6 @@ namespace Renravex
                     Theme.Text(g, i.Added.ToString("yyyy-MM-dd HH:mm"), small, new Rectangle(date, r.Y, Px(124), r.Height), Theme.Muted);
                 }
             }
-            // A thin bar at the right shows where the view is when the rows do not fit.
-            int all = rows.Count * h;
-            if (all > Height)
-                Theme.FillRound(g, Theme.Line, new RectangleF(Width - Px(6), Height * (float)top / all, Px(4), Math.Max(Px(20), Height * (float)Height / all)), Px(2));
         }
     }
 }
