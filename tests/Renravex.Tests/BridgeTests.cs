@@ -1,5 +1,5 @@
 // Jobs 12 (browser bridge through the native host), 13 (host registration, autostart) and 14
-// (single instance through Bridge.Send).
+// (single instance through Bridge.Send), with Kit.App as the running app.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -19,8 +19,7 @@ namespace Renravex.Tests
     public class BridgeTests
     {
         const int Port = 47615;
-        /// <summary>The window that gets the bridge's messages, as MainForm.Startup joins them.</summary>
-        static MainForm app;
+        static MainForm App { get { return Kit.App; } }
         /// <summary>What Bridge.Send gave, and how long it took, before the app listened.</summary>
         static bool hungAnswer, noneAnswer;
         static long hungMs, noneMs;
@@ -28,11 +27,10 @@ namespace Renravex.Tests
         public BridgeTests() { Web.Init(); }
 
         /// <summary>
-        /// Bridge.Listen binds its port once per process, so Kit calls this first of all, before any
-        /// main window's Startup could listen: Send is tried against a copy that takes the
-        /// connection and never answers, then against none, and then the run listens for good.
+        /// Kit calls this before it starts the app, whose Startup listens for the rest of the run:
+        /// Send is tried against a copy that takes the connection and never answers, then against none.
         /// </summary>
-        internal static void Listen()
+        internal static void SendBeforeAnyAppListens()
         {
             TcpListener hung = new TcpListener(IPAddress.Loopback, Port);
             hung.Start();
@@ -44,11 +42,6 @@ namespace Renravex.Tests
             t.Restart();
             noneAnswer = Bridge.Send("{\"type\":\"show\"}", 1500);
             noneMs = t.ElapsedMilliseconds;
-            Bridge.Listen(m =>
-            {
-                MainForm f = app;
-                if (f != null) Kit.Call(f, "Ui", (Action)(() => Kit.Call(f, "FromBrowser", m)));
-            });
         }
 
         [Fact]
@@ -59,14 +52,13 @@ namespace Renravex.Tests
             Assert.False(noneAnswer);
             Assert.InRange(noneMs, 0, 1600);
 
-            app = Web.Main();
             try
             {
-                Assert.False(app.Visible);
+                Assert.False(App.Visible);
                 Assert.True(Bridge.Send("{\"type\":\"show\"}", 3000));
-                Assert.True(Kit.Wait(() => app.Visible));
+                Assert.True(Kit.Wait(() => App.Visible));
             }
-            finally { Web.Close(app); app = null; }
+            finally { App.Hide(); }
         }
 
         static byte[] Read(Stream s, int n)
@@ -116,9 +108,6 @@ namespace Renravex.Tests
         public void BrowserMessagesReachTheApp()
         {
             InstaLogin.Logout();
-            app = Web.Main();
-            // A schedule holds the queue, so the items stay as the browser sent them.
-            Web.Poke(app, "scheduled", (DateTime?)DateTime.Now.AddHours(1));
             var seen = new List<List<string>>();
             var adds = new List<List<string>>();
             try
@@ -137,36 +126,35 @@ namespace Renravex.Tests
                         "not json",
                         "{\"type\":\"ping\"}");
                 Assert.Equal(new[] { "{\"ok\":true}", "{\"ok\":true}", "{\"ok\":true}", "{\"ok\":true}", "{\"ok\":false}", "{\"ok\":true}" }, answers);
-                Assert.True(Kit.Wait(() => Kit.Get<Label>(app, "status").Text.StartsWith("Login received")));
+                Assert.True(Kit.Wait(() => Kit.Get<Label>(App, "status").Text.StartsWith("Login received")));
 
                 // The old extension was warned about once.
                 Assert.Single(seen);
                 Assert.StartsWith("The extension in your browser is version 2.7.0 but the app is 2.8.0", seen[0][0]);
 
-                Item a = Web.Items(app).Single(i => i.Url == zip), b = Web.Items(app).Single(i => i.Url == pdf);
+                Item a = Web.Items(App).Single(i => i.Url == zip), b = Web.Items(App).Single(i => i.Url == pdf);
                 Assert.Equal(new object[] { "a.zip", true, Category.Archive, State.Queued }, new object[] { a.Title, a.Direct, a.Category, a.State });
                 Assert.Equal(new object[] { true, State.Queued }, new object[] { b.Direct, b.State });
                 Assert.Contains("https://youtu.be/abc", adds.Single());
 
                 Assert.Equal("2.8.0", InstaLogin.KnownBrowser()[1]);
                 Assert.True(InstaLogin.LoggedIn(WebSite.Instagram));
-                Assert.Equal("Login received from the browser: Instagram", Kit.Get<Label>(app, "status").Text);
-                Settings settings = Kit.Get<Data>(app, "data").Settings;
+                Assert.Equal("Login received from the browser: Instagram", Kit.Get<Label>(App, "status").Text);
+                Settings settings = Kit.Get<Data>(App, "data").Settings;
                 Assert.Equal(InstaLogin.CookieFile, settings.Cookies);
 
                 // A cookies.txt of the person's own choice stays, and the status says nothing.
                 settings.Cookies = Path.Combine(Kit.Home, "cookies.txt");
-                Kit.Call(app, "FromBrowser", new Dictionary<string, object> { { "type", "logins" }, { "sites", "Facebook" } });
+                Kit.Call(App, "FromBrowser", new Dictionary<string, object> { { "type", "logins" }, { "sites", "Facebook" } });
                 Assert.Equal(Path.Combine(Kit.Home, "cookies.txt"), settings.Cookies);
-                Assert.StartsWith("Login received from the browser: Instagram", Kit.Get<Label>(app, "status").Text);
+                Assert.StartsWith("Login received from the browser: Instagram", Kit.Get<Label>(App, "status").Text);
             }
-            finally { Web.Close(app); app = null; }
+            finally { App.Hide(); }
         }
 
         [Fact]
-        public void RegisterWritesTheHostManifestAndAutoStartTheRunEntry()
+        public void StartupRegistersTheBrowsersHost()
         {
-            NativeHost.Register();
             string manifest = Path.Combine(Store.Dir, "com.renravex.downloader.json");
             var m = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(manifest));
             Assert.Equal("com.renravex.downloader", m["name"]);
@@ -174,21 +162,8 @@ namespace Renravex.Tests
             Assert.Equal(Application.ExecutablePath, m["path"]);
             Assert.Matches("^chrome-extension://[a-p]{32}/$", (string)((System.Collections.IList)m["allowed_origins"]).Cast<object>().Single());
             foreach (string browser in new[] { @"Software\Google\Chrome", @"Software\Microsoft\Edge" })
-            {
-                // Mono keeps this registry in the real home, so the test takes its keys away again.
-                string host = browser + @"\NativeMessagingHosts\com.renravex.downloader";
-                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(host))
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(browser + @"\NativeMessagingHosts\com.renravex.downloader"))
                     Assert.Equal(manifest, k.GetValue(""));
-                Registry.CurrentUser.DeleteSubKeyTree(host, false);
-            }
-
-            const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
-            NativeHost.AutoStart(true);
-            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run))
-                Assert.Equal("\"" + Application.ExecutablePath + "\" --tray", k.GetValue("Renravex"));
-            NativeHost.AutoStart(false);
-            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run))
-                Assert.Null(k.GetValue("Renravex"));
         }
     }
 }

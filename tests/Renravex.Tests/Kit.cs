@@ -23,9 +23,45 @@ namespace Renravex.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
             Environment.SetEnvironmentVariable("HOME", Home);
             L.En = true;
-            BridgeTests.Listen();
             // Mono keeps the user registry under the real home whatever HOME says; this moves it here.
             typeof(Microsoft.Win32.Registry).Assembly.GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, Path.Combine(Home, ".mono", "registry"));
+            // Application.Exit closes the forms in the order they were first shown: this first one
+            // refuses, so an exit the program asks for is counted and the run goes on.
+            Form guard = new Form { ShowInTaskbar = false };
+            guard.FormClosing += (s, e) => { if (e.CloseReason == CloseReason.ApplicationExitCall) { Exits++; e.Cancel = true; } };
+            guard.Show();
+            guard.Hide();
+            BridgeTests.SendBeforeAnyAppListens();
+            StartApp();
+        }
+
+        /// <summary>How often the program called Application.Exit.</summary>
+        public static int Exits;
+
+        /// <summary>
+        /// The running app of the whole test run, started first as Main starts it after the licence
+        /// gate, so its Startup is the one that listens on the bridge's port and fetches the promos.
+        /// The tools count as current and a schedule holds its queue, so it downloads nothing; its
+        /// timers stop, so it does not save over the other tests' lists.
+        /// </summary>
+        public static MainForm App;
+
+        static void StartApp()
+        {
+            Web.Init();
+            Web.Page("promos", 200, "{\"promos\":[{\"title\":\"Web shop\",\"text\":\"Sites\",\"url\":\"https://a.example/\",\"sidebar\":true}," +
+                "\"not a promo\",{\"title\":\"Apps\",\"url\":\"https://b.example/\",\"sidebar\":\"yes\"}]}");
+            App = new MainForm();
+            Settings settings = Get<Data>(App, "data").Settings;
+            settings.Folder = Path.Combine(Home, "Downloads");
+            settings.LastVersion = AppVersion.Text;
+            settings.ToolsChecked = DateTime.Now;
+            Set(App, "scheduled", (DateTime?)DateTime.Now.AddHours(1));
+            App.Show();
+            Wait(() => Get<bool>(App, "started"));
+            Get<Timer>(App, "timer").Stop();
+            Get<Timer>(App, "licenseTimer").Stop();
+            App.Hide();
         }
 
         /// <summary>

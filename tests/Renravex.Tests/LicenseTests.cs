@@ -1,5 +1,5 @@
-// Jobs 1 and 2: the licence dialog of the gate and the licence info dialog, against a licence
-// server that holds no keys.
+// Jobs 1 and 2: the licence gate of MainForm.Main and its dialog, and the licence info dialog,
+// against a licence server that holds no keys.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -87,32 +87,22 @@ namespace Renravex.Tests
         }
 
         [Fact]
-        public void LanguageSwitchClosesWithRetryAndExitCancels()
+        public void MainReopensTheGateInTheOtherLanguageAndExitEndsIt()
         {
             L.Save(true);
-            LicenseDialog d = new LicenseDialog("", null);
-            try
+            bool custom = Chrome.Custom;
+            int windows = Application.OpenForms.OfType<MainForm>().Count();
+            var titles = new List<string>();
+            Kit.OnDialog<LicenseDialog>(d =>
             {
-                Assert.Equal(DialogResult.Retry, Web.Show(d, x =>
-                {
-                    Select language = Kit.All(x).OfType<Select>().Single();
-                    language.SelectedIndex = 1;
-                    Assert.Equal(DialogResult.None, x.DialogResult);
-                    language.SelectedIndex = 0;
-                }));
-                Assert.True(d.LanguageChanged);
-                Assert.False(L.En);
-                L.En = true;
-                L.Load();
-                Assert.False(L.En);
-            }
-            finally { L.En = true; L.Save(true); }
-
-            Web.Show(new LicenseDialog("", null), x =>
-            {
-                Kit.Click(Kit.Button(x, "Exit"));
-                Assert.Equal(DialogResult.Cancel, x.DialogResult);
+                titles.Add(Kit.Get<string>(d, "heading"));
+                Kit.OnDialog<LicenseDialog>(k => { titles.Add(Kit.Get<string>(k, "heading")); Kit.Click(Kit.Button(k, "ចាកចេញ")); });
+                Kit.All(d).OfType<Select>().Single().SelectedIndex = 0;
             });
+            try { Kit.Call(typeof(MainForm), "Main", (object)new string[0]); }
+            finally { L.En = true; L.Save(true); Chrome.Custom = custom; }
+            Assert.Equal(new[] { "Activate the app", "បើកដំណើរការកម្មវិធី" }, titles);
+            Assert.Equal(windows, Application.OpenForms.OfType<MainForm>().Count());
         }
 
         [Fact]

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -70,8 +69,6 @@ namespace Renravex.Tests
         [Fact]
         public void RefusedLicenceCheckForgetsTheKey()
         {
-            // With no entry assembly Application.Restart throws here, so it cannot start a second test host.
-            Assert.Null(Assembly.GetEntryAssembly());
             SaveLicence();
             License.Current = Licence(30, DateTime.UtcNow);
             Assert.Equal(new[] { "License: This key is not valid — please check it" }, Ask(() => Open(), "OK"));

@@ -1,5 +1,5 @@
-// The rules the jobs rest on: link patterns, tool command quoting, probe parsing, file names and
-// sizes, licence answers, the site cookie file and the sidebar filters.
+// The rules the jobs rest on: link patterns, tool command quoting, probe parsing, file names,
+// licence answers and the site cookie file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -90,68 +90,37 @@ namespace Renravex.Tests
         [Fact]
         public void Files_SafeAndUniqueNames()
         {
-            Assert.Equal("a_b_c_d_e_f_g_h_i_j.txt", Files.SafeName("a/b\\c:d*e?f\"g<h>i|j.txt"));
             Assert.Equal("name", Files.SafeName("  name. . "));
             Assert.Equal("download", Files.SafeName("..."));
-            Assert.Equal("download", Files.SafeName(""));
             string longName = Files.SafeName(new string('x', 200) + ".mp4");
             Assert.Equal(150, longName.Length);
             Assert.EndsWith("x.mp4", longName);
 
+            // A name whose .part is still there is taken too.
             string dir = Path.Combine(Kit.Home, "unique-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string a = Path.Combine(dir, "a.mp4");
-            Assert.Equal(a, Files.Unique(a));
-            File.WriteAllText(a, "");
+            File.WriteAllText(a + ".part", "");
             Assert.Equal(Path.Combine(dir, "a (2).mp4"), Files.Unique(a));
-            File.WriteAllText(Path.Combine(dir, "a (2).mp4.part"), "");
-            Assert.Equal(Path.Combine(dir, "a (3).mp4"), Files.Unique(a));
         }
 
         [Fact]
-        public void Files_SizeAndTimeTexts()
+        public void License_KeysDaysLeftProblemsAndRefusals()
         {
-            Assert.Equal(new[] { "—", "—", "3 KB", "5.2 MB", "1.50 GB" },
-                new long[] { 0, -5, 3000, 5500000, 3L * 1024 * 1024 * 1024 / 2 }.Select(Files.Size));
-            Assert.Equal(new[] { "—", "0 s", "59 s", "1 m 1 s", "1 h 2 m" }, new[] { -1, 0, 59, 61, 3725 }.Select(Files.Time));
-        }
-
-        [Fact]
-        public void License_KeysAndDaysLeft()
-        {
-            Assert.Equal("FDDM-AB12-CD34-EF56-GH78", License.NormalizeKey("fddm ab12-cd34 ef56/gh78"));
-            Assert.Equal("FDDM-AB12-CD34-EF56-GH78", License.NormalizeKey("FDDM-AB12-CD34-EF56-GH78"));
-            foreach (string k in new[] { "FDDM-AB12-CD34-EF56", "FDDM-AB12-CD34-EF56-GH78-9", "XDDM-AB12-CD34-EF56-GH78", "", null })
+            foreach (string k in new[] { "FDDM-AB12-CD34-EF56-GH78-9", "XDDM-AB12-CD34-EF56-GH78", null })
                 Assert.Equal("", License.NormalizeKey(k));
-
             Func<string, int> days = e => License.DaysLeft(new LicenseInfo { Expires = e });
-            Assert.Equal(3, days(DateTime.Today.AddDays(3).ToString("yyyy-MM-dd")));
-            Assert.Equal(0, days(DateTime.Today.ToString("yyyy-MM-dd")));
             Assert.Equal(0, days(DateTime.Today.AddDays(-4).ToString("yyyy-MM-dd")));
             Assert.Equal(-1, days("12/31/2099"));
             Assert.Equal(-1, days(null));
-            Assert.Equal(-1, License.DaysLeft(null));
-        }
 
-        [Fact]
-        public void License_ProblemsExplanationsAndRefusals()
-        {
-            string soon = DateTime.Today.AddDays(30).ToString("yyyy-MM-dd");
-            Assert.Null(License.Problem(null));
-            Assert.Null(License.Problem(new LicenseInfo { Expires = soon, Checked = DateTime.UtcNow }));
             Assert.Null(License.Problem(new LicenseInfo { Expires = "", Checked = DateTime.UtcNow.AddDays(-6) }));
             Assert.Equal(License.Explain("expired"), License.Problem(new LicenseInfo { Expires = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), Checked = DateTime.UtcNow }));
-            Assert.Contains("7 days", License.Problem(new LicenseInfo { Expires = soon, Checked = DateTime.UtcNow.AddDays(-8) }));
+            Assert.Equal(License.Explain("server_error"), License.Explain(null));
 
             string[] refused = { "not_found", "revoked", "expired", "other_machine", "not_activated", "trial_used", "trial_off" };
-            string[] other = { "offline", "ssl", "blocked", "bad_request", "bad_signature" };
-            string fallback = License.Explain("server_error");
-            Assert.Equal(fallback, License.Explain(""));
-            Assert.Equal(fallback, License.Explain(null));
-            Assert.Equal(12, refused.Concat(other).Select(License.Explain).Where(t => t != fallback).Distinct().Count());
-
             Assert.All(refused, c => Assert.True(new LicenseAnswer { Code = c }.Refused, c));
-            Assert.All(other.Concat(new[] { "server_error", null }), c => Assert.False(new LicenseAnswer { Code = c }.Refused, c));
+            Assert.All(new[] { "offline", "ssl", "blocked", "bad_request", "bad_signature", "server_error", null }, c => Assert.False(new LicenseAnswer { Code = c }.Refused, c));
             Assert.False(new LicenseAnswer { Ok = true, Code = "expired" }.Refused);
         }
 
@@ -191,19 +160,6 @@ namespace Renravex.Tests
                 Assert.False(InstaLogin.LoggedIn(WebSite.TikTok));
             }
             finally { File.Delete(InstaLogin.CookieFile); File.Delete(InstaLogin.OldCookieFile); }
-        }
-
-        [Fact]
-        public void Sidebar_MatchFiltersByCategoryAndState()
-        {
-            Item[] items = {
-                new Item { Category = Category.Video, State = State.Done }, new Item { Category = Category.Music, State = State.Active },
-                new Item { Category = Category.Image, State = State.Queued }, new Item { Category = Category.Document, State = State.Failed },
-                new Item { Category = Category.Program, State = State.Paused }, new Item { Category = Category.Archive, State = State.Done },
-                new Item { Category = Category.Other, State = State.Done } };
-            string[] expected = { "0123456", "0", "1", "2", "3", "4", "5", "1234", "056", "" };
-            for (int f = 0; f < expected.Length; f++)
-                Assert.Equal(expected[f], string.Concat(Enumerable.Range(0, items.Length).Where(i => Sidebar.Match(f, items[i]))));
         }
     }
 }

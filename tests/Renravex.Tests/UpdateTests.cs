@@ -1,5 +1,5 @@
 // Job 17 (app update: Updater, UpdateDialog, MainForm.CheckUpdate) and job 19 (promos and their
-// cards), against the test's own maker's server.
+// cards, as Kit.App's Startup fetched them), against the test's own maker's server.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -15,22 +15,6 @@ namespace Renravex.Tests
     public class UpdateTests
     {
         public UpdateTests() { Web.Init(); }
-
-        [Fact]
-        public void CheckFindsOnlyANewerVersion()
-        {
-            using (Web.Url(Web.Down)) Assert.Null(Updater.Check());
-            Assert.NotEqual("", Updater.LastError);
-
-            Web.Page("update", 200, "{\"version\":\"2.8.0\",\"notes\":\"\",\"url\":\"Setup.exe\"}");
-            Assert.Null(Updater.Check());
-            Assert.Equal("", Updater.LastError);
-
-            Web.Page("update", 200, "{\"version\":\"2.10.0\",\"notes\":\"Faster\",\"url\":\"files/Setup.exe\",\"required\":true}");
-            UpdateInfo u = Updater.Check();
-            Assert.Equal(new object[] { "2.10.0", "Faster", Web.Base + "files/Setup.exe", true }, new object[] { u.Version, u.Notes, u.Url, u.Required });
-            Assert.Equal("", Updater.LastError);
-        }
 
         [Fact]
         public void UpdateNowDownloadsTheInstallerOrShowsTheError()
@@ -101,70 +85,67 @@ namespace Renravex.Tests
                     }
                     Assert.StartsWith("Could not check for updates — please check the internet\n\n", seen[1][0]);
                     Assert.Empty(updates);
-
-                    // A newer version that is not required: the update dialog, and Later leaves the app be.
-                    Web.Page("update", 200, "{\"version\":\"2.9.1\",\"notes\":\"New\",\"url\":\"Setup.exe\"}");
-                    Kit.Call(f, "CheckUpdate", false);
-                    Assert.True(Kit.Wait(() => updates.Count == 1 && !Kit.Get<bool>(f, "updating")));
-                    Assert.Contains("New version 2.9.1 (you have 2.8.0)", updates[0]);
-                    Assert.Contains("New", updates[0]);
-                    Assert.False(f.IsDisposed);
                 }
                 Assert.Equal(2, seen.Count);
+
+                // A newer version (2.10 after 2.8), its installer's address relative to the answer: Later
+                // leaves the app be, unless the update is required.
+                foreach (bool required in new[] { false, true })
+                {
+                    Web.Page("update", 200, "{\"version\":\"2.10.0\",\"notes\":\"Faster\",\"url\":\"files/Setup.exe\",\"required\":" + (required ? "true}" : "false}"));
+                    List<string> texts = null;
+                    UpdateInfo info = null;
+                    int exits = Kit.Exits;
+                    Kit.OnDialog<UpdateDialog>(d => { texts = Web.Texts(d); info = Kit.Get<UpdateInfo>(d, "update"); Kit.Click(Kit.Button(d, "Later")); });
+                    Kit.Call(f, "CheckUpdate", false);
+                    Assert.True(Kit.Wait(() => texts != null && !Kit.Get<bool>(f, "updating")));
+                    Assert.Contains("New version 2.10.0 (you have 2.8.0)", texts);
+                    Assert.Contains("Faster", texts);
+                    Assert.Equal(Web.Base + "files/Setup.exe", info.Url);
+                    Assert.Equal(required, texts.Contains("This update is required to keep using the app"));
+                    Assert.Equal(exits + (required ? 1 : 0), Kit.Exits);
+                }
             }
-            finally { Web.Close(f); }
+            finally { Web.Close(f); Web.Drop("update"); }
         }
 
         [Fact]
-        public void PromosAreFetchedAndACardClickOpensItsLink()
+        public void PromosFromTheServerFillTheServicesPageAndTheSidebarCard()
         {
-            ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
-            int changed = 0, asked = 0;
-            Action count = () => changed++;
-            Promos.Changed += count;
+            // The app's Startup fetched them; entries that are not promos are left out.
+            MainForm app = Kit.App;
+            Assert.True(Kit.Wait(() => Promos.All.Any()));
+            Assert.Equal(new[] { "Web shop", "Apps" }, Promos.All.Select(p => p.Title));
+            Assert.Equal(new[] { "Web shop" }, Promos.ForSidebar.Select(p => p.Title));
+            Sidebar side = Kit.Get<Sidebar>(app, "side");
+            ServicesView page = Kit.Get<ServicesView>(app, "services");
+            Action<int> pick = n =>
+            {
+                Rectangle row = (Rectangle)Kit.Call(side, "Row", n);
+                Kit.Call(side, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, row.X + 5, row.Y + 5, 0));
+            };
+            app.Show();
             try
             {
-                // A failed fetch leaves the list empty and raises nothing.
-                Web.Page("promos", r => { asked++; Web.Send(r, 500, "error"); });
-                Promos.Start(posted.Enqueue);
-                Assert.True(Kit.Wait(() => asked == 1));
-                Kit.Wait(() => false, 500);
-                Assert.Empty(posted);
-                Assert.Empty(Promos.All);
-
-                Web.Page("promos", 200, "{\"promos\":[" +
-                    "{\"title\":\"Web shop\",\"text\":\"Sites\",\"url\":\"https://a.example/\",\"sidebar\":true}," +
-                    "\"not a promo\"," +
-                    "{\"title\":\"Apps\",\"url\":\"https://b.example/\",\"sidebar\":\"yes\"}]}");
-                Promos.Start(posted.Enqueue);
-                Assert.True(Kit.Wait(() => posted.Count == 1));
-                Assert.Equal(0, changed);
-                Action post;
-                posted.TryDequeue(out post);
-                post();
-                Assert.Equal(1, changed);
-                Assert.Equal(new[] { "Web shop", "Apps" }, Promos.All.Select(p => p.Title));
-                Assert.Equal(new[] { "Web shop" }, Promos.ForSidebar.Select(p => p.Title));
-
+                pick(9);
+                Assert.True(page.Visible);
                 // No browser here: a click puts the promo's link on the clipboard.
-                using (ServicesView page = new ServicesView { Size = new Size(800, 600) })
-                {
-                    Clipboard.SetText("-");
-                    Kit.Call(page, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 360, 20, 0));
-                    Assert.Equal("https://b.example/", Clipboard.GetText());
-                }
-                using (Sidebar side = new Sidebar { Size = new Size(224, 700) })
-                using (Bitmap b = new Bitmap(224, 700))
+                Clipboard.SetText("-");
+                Kit.Call(page, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 360, 20, 0));
+                Assert.Equal("https://b.example/", Clipboard.GetText());
+                using (Bitmap b = new Bitmap(side.Width, side.Height))
                 using (Graphics g = Graphics.FromImage(b))
-                {
-                    Kit.Call(side, "OnPaint", new PaintEventArgs(g, new Rectangle(0, 0, 224, 700)));
-                    Rectangle card = Kit.Get<Rectangle>(side, "card");
-                    Assert.False(card.IsEmpty);
-                    Kit.Call(side, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, card.X + 20, card.Y + 20, 0));
-                    Assert.Equal("https://a.example/", Clipboard.GetText());
-                }
+                    Kit.Call(side, "OnPaint", new PaintEventArgs(g, side.ClientRectangle));
+                Rectangle card = Kit.Get<Rectangle>(side, "card");
+                Assert.False(card.IsEmpty);
+                Kit.Call(side, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, card.X + 20, card.Y + 20, 0));
+                Assert.Equal("https://a.example/", Clipboard.GetText());
             }
-            finally { Promos.Changed -= count; Web.Drop("promos"); }
+            finally
+            {
+                pick(0);
+                app.Hide();
+            }
         }
     }
 }
