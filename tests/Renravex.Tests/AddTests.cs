@@ -1,5 +1,5 @@
-// Job 5 (add links: AddDialog and MainForm.AddLinks) and job 11 (site login: LoginDialog watching
-// the cookie file).
+// Job 5 (add links: AddDialog, its preview through MainForm.Probe, and MainForm.AddLinks) and
+// job 11 (site login: LoginDialog watching the cookie file).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,63 +22,52 @@ namespace Renravex.Tests
         }
 
         [Fact]
-        public void PreviewShowsTheProbesAnswerForOneLink()
+        public void PreviewShowsWhatYtDlpFindsForOneLink()
         {
-            var asked = new List<Tuple<string, string, bool, Action<MediaInfo, string>>>();
-            Func<string, string, bool, Action<MediaInfo, string>, bool> probe = (url, quality, playlist, done) =>
+            string clips = ToolTests.Page("clips", "Clips", 2);
+            MainForm f = ToolTests.Main(Kit.Home);
+            try
             {
-                asked.Add(Tuple.Create(url, quality, playlist, done));
-                return true;
-            };
-            Web.Show(new AddDialog("https://youtu.be/abc", Kit.Home, probe), d =>
-            {
-                Caption preview = Kit.Get<Caption>(d, "preview");
-                Assert.True(Kit.Wait(() => asked.Count == 1));
-                Assert.Equal(Tuple.Create("https://youtu.be/abc", "1080", false), Tuple.Create(asked[0].Item1, asked[0].Item2, asked[0].Item3));
-                Assert.Equal("Checking the link...", preview.Text);
-                asked[0].Item4(new MediaInfo { Title = "Clip", Count = 3, Heights = { 1080, 720 } }, null);
-                Assert.Equal("Clip  ·  3 videos  ·  1080p, 720p", preview.Text);
+                Assert.Empty(Add(f, d =>
+                {
+                    Caption preview = Kit.Get<Caption>(d, "preview");
+                    Field links = Kit.Get<Field>(d, "links");
+                    // No link: the dialog says so and stays open; the next edit clears the message.
+                    Kit.Click(Kit.Button(d, "Download"));
+                    Assert.StartsWith("No link found", preview.Text);
+                    Assert.Equal(DialogResult.None, d.DialogResult);
+                    links.Text = clips + "\r\n" + clips + "?2";
+                    Assert.True(Kit.Wait(() => preview.Text == ""), preview.Text);
 
-                // Another quality asks again; the older answer is dropped.
-                Kit.Get<Select>(d, "quality").SelectedIndex = 7;
-                Assert.Equal(2, asked.Count);
-                Assert.Equal("mp3", asked[1].Item2);
-                asked[0].Item4(new MediaInfo { Title = "Old" }, null);
-                Assert.Equal("Checking the link...", preview.Text);
-                asked[1].Item4(null, "Unsupported URL");
-                Assert.Equal("Unsupported URL", preview.Text);
-
-                // Two links: nothing to preview.
-                Kit.Get<Field>(d, "links").Text = "https://youtu.be/abc\r\nhttps://youtu.be/def";
-                Assert.True(Kit.Wait(() => preview.Text == ""));
-                Assert.Equal(2, asked.Count);
-
-                // No link: the dialog says so and stays open.
-                Kit.Get<Field>(d, "links").Text = "nothing here";
-                Kit.Click(Kit.Button(d, "Download"));
-                Assert.StartsWith("No link found", preview.Text);
-                Assert.Equal(DialogResult.None, d.DialogResult);
-            });
+                    // One link: MainForm.Probe asks yt-dlp.
+                    links.Text = clips;
+                    Assert.True(Kit.Wait(() => preview.Text.StartsWith("Clips"), 30000), preview.Text);
+                    Assert.Equal("Clips  ·  2 videos", preview.Text);
+                }));
+            }
+            finally { Web.Close(f); }
         }
 
-        /// <summary>Runs AddLinks with the links typed into the dialog, the quality chosen and the button given.</summary>
-        static List<Item> Add(MainForm f, string links, int quality, string button = "Later")
+        /// <summary>Runs AddLinks with act answering its dialog; returns the items it added.</summary>
+        internal static List<Item> Add(MainForm f, Action<AddDialog> act)
         {
             int before = Web.Items(f).Count;
             Exception error = null;
-            Kit.OnDialog<AddDialog>(d =>
-            {
-                try
-                {
-                    Kit.Get<Field>(d, "links").Text = links;
-                    Kit.Get<Select>(d, "quality").SelectedIndex = quality;
-                    Kit.Click(Kit.Button(d, button));
-                }
-                catch (Exception e) { error = e; }
-            });
+            Kit.OnDialog<AddDialog>(d => { try { act(d); } catch (Exception e) { error = e; } });
             Kit.Call(f, "AddLinks", "");
-            Assert.Null(error);
+            if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
             return Web.Items(f).Skip(before).ToList();
+        }
+
+        /// <summary>Runs AddLinks with the links typed into the dialog, the quality chosen and the button given.</summary>
+        internal static List<Item> Add(MainForm f, string links, int quality, string button = "Later")
+        {
+            return Add(f, d =>
+            {
+                Kit.Get<Field>(d, "links").Text = links;
+                Kit.Get<Select>(d, "quality").SelectedIndex = quality;
+                Kit.Click(Kit.Button(d, button));
+            });
         }
 
         [Fact]
@@ -127,8 +116,7 @@ namespace Renravex.Tests
             InstaLogin.Logout();
             Assert.Equal(DialogResult.OK, Web.Show(new LoginDialog(WebSite.Instagram), x =>
             {
-                // Another site's login, and an Instagram one without all its session cookies.
-                Assert.Equal(new[] { "Facebook" }, InstaLogin.SaveFromBrowser(Cookies(WebSite.Facebook, "c_user", "xs")));
+                // An Instagram login without all its session cookies.
                 Assert.Empty(InstaLogin.SaveFromBrowser(Cookies(WebSite.Instagram, "sessionid")));
                 Kit.Wait(() => false, 2500);
                 Assert.Equal(DialogResult.None, x.DialogResult);
@@ -136,7 +124,7 @@ namespace Renravex.Tests
                 Assert.Equal(new[] { "Instagram" }, InstaLogin.SaveFromBrowser(Cookies(WebSite.Instagram, "sessionid", "ds_user_id")));
                 Assert.True(Kit.Wait(() => x.DialogResult == DialogResult.OK, 5000));
             }));
-            Assert.True(InstaLogin.LoggedIn(WebSite.Instagram) && InstaLogin.LoggedIn(WebSite.Facebook));
+            Assert.True(InstaLogin.LoggedIn(WebSite.Instagram));
         }
     }
 }

@@ -1,58 +1,37 @@
-// Jobs 6 and 7: a Runner on one Item, as MainForm.Pump starts it; its ui callback queues the work and
-// Run.Until pumps the queue on the test thread, the way the form's Invoke would.
+// Job 6 (direct download): items that MainForm.Pump starts on a Runner, which streams the file of a
+// local server into a .part file; Kit.Wait pumps the UI thread, where the Runner reports back.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
 namespace Renravex.Tests
 {
-    /// <summary>One Runner started on an item; Ok is the outcome its finished callback gave.</summary>
-    sealed class Run
-    {
-        readonly ConcurrentQueue<Action> queue = new ConcurrentQueue<Action>();
-        public readonly List<Item> Children = new List<Item>();
-        public readonly Runner Runner;
-        public bool? Ok;
-
-        public Run(Item item, Settings settings = null)
-        {
-            Runner = new Runner(item, settings ?? new Settings(), queue.Enqueue, s => { }, (r, ok) => Ok = ok) { Child = Children.Add };
-            Runner.Start();
-        }
-
-        public bool Until(Func<bool> done, int ms = 20000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            for (;;)
-            {
-                while (queue.TryDequeue(out Action a)) a();
-                if (done()) return true;
-                if (DateTime.Now > end) return false;
-                Thread.Sleep(10);
-            }
-        }
-
-        public bool Finish() { return Until(() => Ok != null); }
-    }
-
     public class DirectDownloadTests : IDisposable
     {
         readonly string dir = Path.Combine(Kit.Home, "direct-" + Guid.NewGuid().ToString("N"));
         readonly ManualResetEventSlim gate = new ManualResetEventSlim();
+        readonly MainForm f;
 
-        public DirectDownloadTests() { Kit.Init(); L.En = true; }
+        public DirectDownloadTests() { Kit.Init(); Web.Init(); f = ToolTests.Main(dir); }
 
-        public void Dispose() { gate.Set(); }
+        public void Dispose() { gate.Set(); Web.Close(f); }
 
         static byte[] Body(int n) { byte[] b = new byte[n]; new Random(n).NextBytes(b); return b; }
 
-        Item Direct(string url, string title = null) { return new Item { Url = url, Title = title ?? url, Direct = true, Folder = dir, Category = Category.Archive }; }
+        Item Queue(string url, string title = null)
+        {
+            Item item = new Item { Url = url, Title = title ?? url, Direct = true, Folder = dir, Category = Category.Archive, State = State.Queued, Added = DateTime.Now };
+            Web.Items(f).Add(item);
+            Kit.Call(f, "Pump");
+            return item;
+        }
+
+        bool Idle() { return Kit.Wait(() => Kit.Get<List<Runner>>(f, "running").Count == 0, 20000); }
+
+        void Resume(Item item) { Kit.Call(f, "Resume", new List<Item> { item }); }
 
         [Fact]
         public void Direct_WritesPartFileThenRenamesItToTheUrlName()
@@ -66,15 +45,14 @@ namespace Renravex.Tests
                 Server.Send(c.Response, body, 1000, body.Length);
             }))
             {
-                Item item = Direct(web.Url + "files/my%20file.zip");
-                Run run = new Run(item);
+                Item item = AddTests.Add(f, web.Url + "files/my%20file.zip", 3, "Download").Single();
                 string file = Path.Combine(dir, "my file.zip");
-                Assert.True(run.Until(() => File.Exists(file + ".part")));
+                Assert.True(Kit.Wait(() => File.Exists(file + ".part")));
                 Assert.Equal(file + ".part", item.PartPath);
                 Assert.False(File.Exists(file));
                 gate.Set();
-                Assert.True(run.Finish());
-                Assert.True(run.Ok, item.Error);
+                Assert.True(Idle());
+                Assert.True(item.State == State.Done, item.Error);
                 Assert.Equal(body, File.ReadAllBytes(file));
                 Assert.False(File.Exists(file + ".part"));
                 Assert.Null(item.PartPath);
@@ -94,21 +72,21 @@ namespace Renravex.Tests
             }))
             {
                 string[] names = {
-                    Fetch(Direct(web.Url + "a/clip.mp4", "Holiday.mp4")),
-                    Fetch(Direct(web.Url + "a/clip.mp4?cd=1", "Holiday.mp4")),
-                    Fetch(Direct(web.Url + "a/clip.mp4", "Holiday")),
-                    Fetch(Direct(web.Url + "a/clip.mp4"))
+                    Fetch(web.Url + "a/clip.mp4", "Holiday.mp4"),
+                    Fetch(web.Url + "a/clip.mp4?cd=1", "Holiday.mp4"),
+                    Fetch(web.Url + "a/clip.mp4", "Holiday"),
+                    Fetch(web.Url + "a/clip.mp4")
                 };
                 Assert.Equal(new[] { "Holiday.mp4", "Q3_report.pdf", "clip.mp4", "clip (2).mp4" }, names);
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(dir, "clip.mp4")));
             }
         }
 
-        string Fetch(Item item)
+        string Fetch(string url, string title = null)
         {
-            Run run = new Run(item);
-            Assert.True(run.Finish());
-            Assert.True(run.Ok, item.Error);
+            Item item = Queue(url, title);
+            Assert.True(Idle());
+            Assert.True(item.State == State.Done, item.Error);
             Assert.True(File.Exists(item.FilePath));
             Assert.Equal(Files.CategoryOf(item.FilePath), item.Category);
             return Path.GetFileName(item.FilePath);
@@ -136,13 +114,12 @@ namespace Renravex.Tests
                 Server.Send(c.Response, body, from, body.Length);
             }))
             {
-                Item item = Direct(web.Url + "big.iso");
-                Run run = new Run(item);
+                Item item = Queue(web.Url + "big.iso");
                 string part = Path.Combine(dir, "big.iso.part");
-                Assert.True(run.Until(() => File.Exists(part) && new FileInfo(part).Length > 0));
-                run.Runner.Stop();
-                Assert.True(run.Finish());
-                Assert.False(run.Ok);
+                Assert.True(Kit.Wait(() => File.Exists(part) && new FileInfo(part).Length > 0));
+                Kit.Call(f, "Pause", new List<Item> { item });
+                Assert.True(Idle());
+                Assert.Equal(State.Paused, item.State);
                 Assert.Null(item.Error);
                 Assert.Equal(part, item.PartPath);
                 byte[] kept = File.ReadAllBytes(part);
@@ -151,9 +128,9 @@ namespace Renravex.Tests
                 // Meanwhile another file takes the name: the resumed download ends beside it.
                 File.WriteAllText(Path.Combine(dir, "big.iso"), "other");
 
-                Run again = new Run(item);
-                Assert.True(again.Finish());
-                Assert.True(again.Ok, item.Error);
+                Resume(item);
+                Assert.True(Idle());
+                Assert.True(item.State == State.Done, item.Error);
                 Assert.Equal(new[] { null, "bytes=" + kept.Length + "-" }, web.Ranges);
                 Assert.Equal(Path.Combine(dir, "big (2).iso"), item.FilePath);
                 Assert.Equal(body, File.ReadAllBytes(item.FilePath));
@@ -175,18 +152,17 @@ namespace Renravex.Tests
                 c.Response.Abort();
             }))
             {
-                Item item = Direct(web.Url + "short.zip");
-                Run run = new Run(item);
-                Assert.True(run.Finish());
-                Assert.False(run.Ok);
+                Item item = Queue(web.Url + "short.zip");
+                Assert.True(Idle());
+                Assert.Equal(State.Failed, item.State);
                 Assert.NotNull(item.Error);
                 Assert.Equal(body.Take(500), File.ReadAllBytes(item.PartPath));
                 Assert.False(File.Exists(Path.Combine(dir, "short.zip")));
 
                 // The server ignores the Range and answers 200 with everything: the .part starts over.
-                Run again = new Run(item);
-                Assert.True(again.Finish());
-                Assert.True(again.Ok, item.Error);
+                Resume(item);
+                Assert.True(Idle());
+                Assert.True(item.State == State.Done, item.Error);
                 Assert.Equal("bytes=500-", web.Ranges[1]);
                 Assert.Equal(body, File.ReadAllBytes(Path.Combine(dir, "short.zip")));
                 Assert.Equal(body.Length, item.Size);

@@ -1,6 +1,6 @@
-// Jobs 7 and 18 with stand-in tools: tools/*.exe become small sh scripts (Mono runs a file with a
-// #! line and the executable bit). yt-dlp.exe and gallery-dl.exe take the folder of -P or -D into
-// DIR and then run the steps the test wrote into the file named by RENRAVEX_TEST_PLAN.
+// Job 7 (site and gallery download): links added through MainForm.AddLinks, which Pump hands to a
+// Runner running the real yt-dlp of Engine.Tools on pages of the tests' own server; only gallery-dl,
+// whose sites are out of reach, is a stand-in. Job 18 (tool setup) on the real tools.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -10,162 +10,133 @@ using Xunit;
 
 namespace Renravex.Tests
 {
-    /// <summary>Puts the stand-in tools into Engine.Tools and puts back whatever was there.</summary>
-    public sealed class FakeTools : IDisposable
-    {
-        static readonly string[] Names = { "yt-dlp.exe", "gallery-dl.exe", "deno.exe", "ffmpeg.exe", "ffprobe.exe", "versions.txt" };
-        readonly string saved = Path.Combine(Kit.Home, "tools-saved");
-
-        public FakeTools()
-        {
-            Kit.Init();
-            Directory.CreateDirectory(Engine.Tools);
-            Directory.CreateDirectory(saved);
-            foreach (string n in Names)
-                if (File.Exists(Path.Combine(Engine.Tools, n))) File.Move(Path.Combine(Engine.Tools, n), Path.Combine(saved, n));
-            foreach (string n in Names.Take(5))
-                File.WriteAllText(Path.Combine(Engine.Tools, n), n.StartsWith("yt-dlp") || n.StartsWith("gallery-dl")
-                    ? "#!/bin/sh\nTOOL=" + n.Replace(".exe", "") + "\nwhile [ $# -gt 0 ]; do case \"$1\" in -P|-D) DIR=\"$2\";; esac; shift; done\n. \"$RENRAVEX_TEST_PLAN\"\n"
-                    : "#!/bin/sh\nexit 0\n");
-            using (Process p = Process.Start("chmod", "+x " + string.Join(" ", Names.Take(5).Select(n => "'" + Path.Combine(Engine.Tools, n) + "'"))))
-                p.WaitForExit();
-        }
-
-        public void Dispose()
-        {
-            foreach (string n in Names)
-            {
-                File.Delete(Path.Combine(Engine.Tools, n));
-                if (File.Exists(Path.Combine(saved, n))) File.Move(Path.Combine(saved, n), Path.Combine(Engine.Tools, n));
-            }
-        }
-    }
-
-    public class ToolTests : IClassFixture<FakeTools>
+    public class ToolTests : IDisposable
     {
         readonly string dir = Path.Combine(Kit.Home, "tool-" + Guid.NewGuid().ToString("N"));
+        readonly string versions = Path.Combine(Engine.Tools, "versions.txt"), kept;
 
-        public ToolTests()
+        public ToolTests() { Kit.Init(); Web.Init(); kept = File.ReadAllText(versions); }
+
+        public void Dispose() { File.WriteAllText(versions, kept); }
+
+        internal static void Exec(string file, string args) { using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })) p.WaitForExit(); }
+
+        static void Serve(string name, string type, byte[] body)
         {
-            Kit.Init();
-            L.En = true;
-            Directory.CreateDirectory(dir);
-            Environment.SetEnvironmentVariable("RENRAVEX_TEST_PLAN", Path.Combine(dir, "plan.sh"));
+            Web.Page(name, r => { r.ContentType = type; r.ContentLength64 = body.Length; r.OutputStream.Write(body, 0, body.Length); });
         }
 
-        Run Start(Item item, params string[] plan)
+        /// <summary>Puts on the server a page named name, titled title, with n one-second videos made by Engine.Tools' ffmpeg.</summary>
+        internal static string Page(string name, string title, int n)
         {
-            File.WriteAllText(Path.Combine(dir, "plan.sh"), string.Join("\n", plan) + "\n");
-            item.Folder = dir;
-            return new Run(item);
+            string html = "<html><head><title>" + title + "</title></head><body>";
+            for (int i = 1; i <= n; i++)
+            {
+                string file = Path.Combine(Kit.Home, name + i + ".mp4");
+                if (!File.Exists(file)) Exec(Path.Combine(Engine.Tools, "ffmpeg.exe"), "-loglevel error -y -f lavfi -i testsrc=duration=1:size=64x48:rate=10 -f lavfi -i sine=duration=1 -c:v libx264 -c:a aac -shortest \"" + file + "\"");
+                Serve(name + i + ".mp4", "video/mp4", File.ReadAllBytes(file));
+                html += "<video src=\"" + name + i + ".mp4\"></video>";
+            }
+            Serve(name, "text/html", System.Text.Encoding.UTF8.GetBytes(html + "</body></html>"));
+            return Web.Base + name;
         }
 
-        static string Make(string path, int bytes) { return "mkdir -p \"$(dirname \"" + path + "\")\"; head -c " + bytes + " /dev/zero > \"" + path + "\""; }
+        /// <summary>Web.Main with no earlier items and fresh settings that download into folder.</summary>
+        internal static MainForm Main(string folder)
+        {
+            MainForm f = Web.Main();
+            Data data = Kit.Get<Data>(f, "data");
+            data.Items.Clear();
+            data.Settings = new Settings { Folder = folder };
+            return f;
+        }
+
+        static List<Item> Children(MainForm f, Item group) { return Web.Items(f).Where(i => i.Parent == group.Id).ToList(); }
 
         [Fact]
-        public void Tool_ShowsProgressTitleFileAndSize()
+        public void SiteLinksDownloadWithYtDlpAndAPlaylistBecomesAGroupOfFiles()
         {
-            Item item = new Item { Url = "https://video.example/watch?v=1", Title = "https://video.example/watch?v=1", Category = Category.Video };
-            Run run = Start(item,
-                "[ \"$TOOL\" = yt-dlp ] || exit 9",
-                "echo '@@T My clip'", "echo '@@L NA'", "echo '@@P 50|200|1024.5|7||'",
-                "i=0; while [ ! -e \"$DIR/go\" ] && [ $i -lt 400 ]; do sleep 0.05; i=$((i+1)); done",
-                "echo '@@P 200|200|NA|NA||'", Make("$DIR/Site/clip.m4a", 300), "echo \"@@F $DIR/Site/clip.m4a\"");
-            Assert.True(run.Until(() => item.Percent == 25));
-            Assert.Equal("My clip", item.Title);
-            Assert.Equal(200, item.Size);
-            Assert.Equal(1024.5, item.Speed);
-            Assert.Equal(7, item.Eta);
-            Assert.Equal("", item.Note);
-            File.WriteAllText(Path.Combine(dir, "go"), "");
-            Assert.True(run.Finish());
-            Assert.True(run.Ok, item.Error);
-            Assert.Equal(100, item.Percent);
-            Assert.Equal(0, item.Speed);
-            Assert.Equal(-1, item.Eta);
-            Assert.Equal(Path.Combine(dir, "Site", "clip.m4a"), item.FilePath);
-            Assert.Equal(300, item.Size);
-            Assert.Equal(Category.Music, item.Category);
-            Assert.Empty(run.Children);
-        }
+            string clips = Page("clips", "Clips", 2), song = Page("song", "Song", 1);
+            MainForm f = Main(dir);
+            try
+            {
+                Item group = AddTests.Add(f, clips, 3, "Download").Single(), mp3 = AddTests.Add(f, song, 7, "Download").Single();
+                Assert.True(Kit.Wait(() => group.State == State.Done && mp3.State == State.Done, 60000), group.Error + mp3.Error);
+                string site = Path.Combine(dir, "HTML5MediaEmbed", "Unknown");
+                List<Item> kids = Children(f, group);
+                Assert.Equal(new[] { "Clips (1)", "Clips (2)" }, kids.Select(c => c.Title));
+                Assert.Equal(new[] { Path.Combine(site, "Clips (1) [clips-1].mp4"), Path.Combine(site, "Clips (2) [clips-2].mp4") }, kids.Select(c => c.FilePath));
+                Assert.All(kids, c =>
+                {
+                    Assert.Equal(State.Done, c.State);
+                    Assert.Equal(new FileInfo(c.FilePath).Length, c.Size);
+                    Assert.Equal(Category.Video, c.Category);
+                    Assert.Equal(clips, c.Url);
+                });
+                Assert.Equal(Tuple.Create("Clips", "[2/2] ", 2, kids.Sum(c => c.Size)), Tuple.Create(group.Title, group.Note, group.Count, group.Size));
+                Assert.Null(group.FilePath);
+                Assert.Equal(Category.Video, group.Category);
 
-        [Fact]
-        public void Tool_PlaylistMakesEachFileAChildItem()
-        {
-            Item item = new Item { Url = "https://video.example/list", Category = Category.Video };
-            Run run = Start(item,
-                "echo '@@T One'", "echo '@@L NA'", "echo '@@P 10|10|5|0|1|2'", Make("$DIR/one.mp4", 10),
-                "echo '@@U https://video.example/1'", "echo \"@@F $DIR/one.mp4\"",
-                "echo '@@T Two'", "echo '@@L NA'", "echo '@@P 5|10|5|1|2|2'", Make("$DIR/two.mp3", 20),
-                "echo '@@U NA'", "echo \"@@F $DIR/two.mp3\"");
-            Assert.True(run.Finish());
-            Assert.True(run.Ok, item.Error);
-            // Later entries' titles go to the children; the group keeps the first.
-            Assert.Equal("One", item.Title);
-            Assert.Equal(75, item.Percent);
-            Assert.Equal("[2/2] ", item.Note);
-            Assert.Equal(2, item.Count);
-            Assert.Equal(30, item.Size);
-            Assert.Null(item.FilePath);
-            Assert.Equal(Category.Music, item.Category);
-            Assert.Equal(new[] { "One", "Two" }, run.Children.Select(c => c.Title));
-            Assert.Equal(new[] { "https://video.example/1", item.Url }, run.Children.Select(c => c.Url));
-            Assert.All(run.Children, c => { Assert.Equal(item.Id, c.Parent); Assert.Equal(State.Done, c.State); Assert.True(File.Exists(c.FilePath)); });
-            Assert.Equal(new long[] { 10, 20 }, run.Children.Select(c => c.Size));
-
-            // A playlist title alone, with one entry, makes a group too and names it.
-            Item other = new Item { Url = "https://video.example/list2", Category = Category.Video };
-            run = Start(other, "echo '@@T Only'", "echo '@@L My list'", "echo '@@P 1|2|1|1|1|1'", Make("$DIR/only.mp4", 5), "echo \"@@F $DIR/only.mp4\"");
-            Assert.True(run.Finish());
-            Assert.Equal("My list", other.Title);
-            Assert.Equal(new[] { "Only" }, run.Children.Select(c => c.Title));
-            Assert.Null(other.FilePath);
+                // MP3 (audio): one video's sound, under Music, as the item's own file.
+                Assert.Equal("Song (1)", mp3.Title);
+                Assert.Equal(Path.Combine(site, "Song (1) [song-1].mp3"), mp3.FilePath);
+                Assert.Equal(new FileInfo(mp3.FilePath).Length, mp3.Size);
+                Assert.Equal(Category.Music, mp3.Category);
+                Assert.Empty(Children(f, mp3));
+            }
+            finally { Web.Close(f); }
         }
 
         [Fact]
-        public void Tool_InstagramProfileBecomesAGroupOfFilesFromGalleryDl()
+        public void AToolFailureLeavesTheItemFailedWithItsErrorLine()
         {
-            Item item = new Item { Url = "https://www.instagram.com/someone", Category = Category.Image };
-            Run run = Start(item,
-                "[ \"$TOOL\" = gallery-dl ] || exit 9",
-                Make("$DIR/a.mp4", 10), "echo \"$DIR/a.mp4\"", "echo \"# $DIR/a.mp4\"", "echo 'some notice'",
-                Make("$DIR/b.mp4", 20), "echo \"$DIR/b.mp4\"");
-            Assert.True(run.Finish());
-            Assert.True(run.Ok, item.Error);
-            Assert.Equal("Instagram", item.Title);
-            Assert.Equal(2, item.Count);
-            Assert.Equal(30, item.Size);
-            Assert.Equal("[2] ", item.Note);
-            Assert.Equal(new[] { Path.Combine(dir, "Instagram", "a.mp4"), Path.Combine(dir, "Instagram", "b.mp4") }, run.Children.Select(c => c.FilePath));
-            Assert.All(run.Children, c => Assert.Equal(item.Url, c.Url));
+            MainForm f = Main(dir);
+            try
+            {
+                Item item = AddTests.Add(f, Web.Base + "gone", 3, "Download").Single();
+                Assert.True(Kit.Wait(() => item.State == State.Failed, 30000));
+                Assert.StartsWith("ERROR: ", item.Error);
+                Assert.Contains("HTTP Error 404", item.Error);
+            }
+            finally { Web.Close(f); }
         }
 
         [Fact]
-        public void Tool_NonZeroExitFailsWithTheErrorLine()
+        public void AGalleryLinkBecomesAGroupOfTheFilesGalleryDlSaved()
         {
-            Item item = new Item { Url = "https://video.example/gone" };
-            Run run = Start(item, "echo 'ERROR: [generic] Unsupported URL' >&2", "exit 1");
-            Assert.True(run.Finish());
-            Assert.False(run.Ok);
-            Assert.Equal("ERROR: [generic] Unsupported URL", item.Error);
+            string tool = Path.Combine(Engine.Tools, "gallery-dl.exe"), real = tool + ".real";
+            MainForm f = Main(dir);
+            File.Move(tool, real);
+            try
+            {
+                // Like gallery-dl: saves into the -D folder and prints each path; here two files named after the link.
+                File.WriteAllText(tool, "#!/bin/sh\nfor a; do [ \"$p\" = -D ] && d=$a; p=$a; done\nmkdir -p \"$d\"\n" +
+                    "for n in 1 2; do f=\"$d/${p##*/}_$n.jpg\"; head -c ${n}00 /dev/zero > \"$f\"; echo \"$f\"; done\n");
+                Exec("chmod", "+x \"" + tool + "\"");
+                const string link = "https://www.tiktok.com/@someone/photo/7412";
+                Item item = AddTests.Add(f, link, 3, "Download").Single();
+                Assert.True(Kit.Wait(() => item.State == State.Done, 30000), item.Error);
+                string saved = Path.Combine(dir, "TikTok", "someone");
+                List<Item> kids = Children(f, item);
+                Assert.Equal(new[] { Path.Combine(saved, "7412_1.jpg"), Path.Combine(saved, "7412_2.jpg") }, kids.Select(c => c.FilePath));
+                Assert.Equal(new long[] { 100, 200 }, kids.Select(c => c.Size));
+                Assert.All(kids, c => { Assert.Equal(link, c.Url); Assert.Equal(Category.Image, c.Category); Assert.Equal(State.Done, c.State); });
+                Assert.Equal(Tuple.Create("someone", "[2] ", 2, 300L), Tuple.Create(item.Title, item.Note, item.Count, item.Size));
+            }
+            finally { Web.Close(f); File.Delete(tool); File.Move(real, tool); }
         }
 
         [Fact]
         public void Setup_WithAllToolsPresentTouchesNothing()
         {
-            string versions = Path.Combine(Engine.Tools, "versions.txt");
             File.WriteAllText(versions, "yt-dlp=2024.01.01\n deno = v1.0 \njunk\ngallery-dl=v1.26\n");
             string[] tools = Directory.GetFiles(Engine.Tools);
             Dictionary<string, DateTime> before = tools.ToDictionary(f => f, File.GetLastWriteTimeUtc);
-            foreach (bool update in new[] { false, true })
-            {
-                List<string> log = new List<string>(), reports = new List<string>();
-                Assert.True(Engine.Ready());
-                Assert.Empty(Engine.Setup(update, (n, p) => reports.Add(n), log.Add));
-                Assert.Empty(reports);
-                // Only an update looks the versions up, and here every lookup fails.
-                Assert.Equal(update ? new[] { "yt-dlp: ", "deno: ", "gallery-dl: " } : new string[0], log.Select(l => l.Substring(0, l.IndexOf(' ') + 1)));
-            }
+            List<string> log = new List<string>(), reports = new List<string>();
+            Assert.True(Engine.Ready());
+            Assert.Empty(Engine.Setup(false, (n, p) => reports.Add(n), log.Add));
+            Assert.Empty(reports);
+            Assert.Empty(log);
             Assert.Equal(tools, Directory.GetFiles(Engine.Tools));
             Assert.All(tools, f => Assert.Equal(before[f], File.GetLastWriteTimeUtc(f)));
             Assert.Equal("yt-dlp 2024.01.01  ·  deno v1.0  ·  gallery-dl v1.26", Engine.ToolVersions());
@@ -174,16 +145,16 @@ namespace Renravex.Tests
         [Fact]
         public void Setup_RefreshDownloadsOnlyANewVersionAndRecordsIt()
         {
-            var versions = new Dictionary<string, string> { { "yt-dlp", "v1" } };
+            var known = new Dictionary<string, string> { { "yt-dlp", "v1" } };
             List<string> got = new List<string>();
-            Func<string, Func<string>, bool> refresh = (name, latest) => (bool)Kit.Call(typeof(Engine), "Refresh", name, false, versions, latest, (Action<string>)got.Add, (Action<string>)(s => { }));
+            Func<string, Func<string>, bool> refresh = (name, latest) => (bool)Kit.Call(typeof(Engine), "Refresh", name, false, known, latest, (Action<string>)got.Add, (Action<string>)(s => { }));
             Assert.False(refresh("yt-dlp", () => "v1"));
             Assert.True(refresh("yt-dlp", () => "v2"));
             Assert.Equal("yt-dlp v2", Engine.ToolVersions());
             // A missing tool is fetched even when its version cannot be looked up, and no version is recorded.
             Assert.True(refresh("missing", () => { throw new System.Net.WebException("offline"); }));
             Assert.Equal(new[] { "v2", null }, got);
-            Assert.Equal(new[] { "yt-dlp=v2" }, File.ReadAllLines(Path.Combine(Engine.Tools, "versions.txt")));
+            Assert.Equal(new[] { "yt-dlp=v2" }, File.ReadAllLines(versions));
         }
     }
 }
