@@ -58,7 +58,8 @@ namespace Renravex.Tests
             settings.ToolsChecked = DateTime.Now;
             Set(App, "scheduled", (DateTime?)DateTime.Now.AddHours(1));
             App.Show();
-            Wait(() => Get<bool>(App, "started"));
+            // Before any test can point the web elsewhere, Startup's fetches end.
+            Wait(() => Get<bool>(App, "started") && !Get<bool>(App, "updating") && Promos.All.Any());
             Get<Timer>(App, "timer").Stop();
             Get<Timer>(App, "licenseTimer").Stop();
             App.Hide();

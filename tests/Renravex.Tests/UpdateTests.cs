@@ -112,9 +112,8 @@ namespace Renravex.Tests
         [Fact]
         public void PromosFromTheServerFillTheServicesPageAndTheSidebarCard()
         {
-            // The app's Startup fetched them; entries that are not promos are left out.
+            // Kit.App's Startup fetched them; entries that are not promos are left out.
             MainForm app = Kit.App;
-            Assert.True(Kit.Wait(() => Promos.All.Any()));
             Assert.Equal(new[] { "Web shop", "Apps" }, Promos.All.Select(p => p.Title));
             Assert.Equal(new[] { "Web shop" }, Promos.ForSidebar.Select(p => p.Title));
             Sidebar side = Kit.Get<Sidebar>(app, "side");
