@@ -59,7 +59,7 @@ namespace Renravex.Tests
             Set(App, "scheduled", (DateTime?)DateTime.Now.AddHours(1));
             App.Show();
             // Before any test can point the web elsewhere, Startup's fetches end.
-            Wait(() => Get<bool>(App, "started") && !Get<bool>(App, "updating") && Promos.All.Any());
+            Wait(() => Get<bool>(App, "started") && !Get<bool>(App, "updating") && Promos.All.Any(), 30000);
             Get<Timer>(App, "timer").Stop();
             Get<Timer>(App, "licenseTimer").Stop();
             App.Hide();

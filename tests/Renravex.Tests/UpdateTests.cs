@@ -114,6 +114,7 @@ namespace Renravex.Tests
         {
             // Kit.App's Startup fetched them; entries that are not promos are left out.
             MainForm app = Kit.App;
+            Assert.True(Kit.Wait(() => Promos.All.Any()));
             Assert.Equal(new[] { "Web shop", "Apps" }, Promos.All.Select(p => p.Title));
             Assert.Equal(new[] { "Web shop" }, Promos.ForSidebar.Select(p => p.Title));
             Sidebar side = Kit.Get<Sidebar>(app, "side");

@@ -25,13 +25,13 @@ namespace Renravex.Tests
 
         static Web()
         {
-            Kit.Init();
             Base = new Server(Serve).Url;
             Api = Base + "api.php";
             Down = "http://127.0.0.1:" + Server.FreePort() + "/api.php";
         }
 
-        public static void Init() { Environment.SetEnvironmentVariable("RENRAVEX_LICENSE_URL", Api); }
+        /// <summary>Kit first, whose app needs this server up; so Web's own start does not wait for Kit's.</summary>
+        public static void Init() { Kit.Init(); Environment.SetEnvironmentVariable("RENRAVEX_LICENSE_URL", Api); }
 
         static void Serve(HttpListenerContext c)
         {
