@@ -76,7 +76,7 @@ namespace Renravex.Tests
             InstaLogin.Logout();
             MainForm f = Web.Main();
             // A schedule holds the queue: nothing is downloaded, and the tools are not fetched.
-            Web.Poke(f, "scheduled", (DateTime?)DateTime.Now.AddHours(1));
+            Kit.Set(f, "scheduled", (DateTime?)DateTime.Now.AddHours(1));
             var seen = new List<List<string>>();
             IDisposable answer = Web.Answering<Msg>(seen, "Cancel");
             try

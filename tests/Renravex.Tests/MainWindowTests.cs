@@ -570,7 +570,7 @@ namespace Renravex.Tests
             return Path.Combine(dir, name);
         }
 
-        static string Script(string path, string body)
+        internal static string Script(string path, string body)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");

@@ -19,7 +19,7 @@ namespace Renravex.Tests
 
         public void Dispose() { File.WriteAllText(versions, kept); }
 
-        internal static void Exec(string file, string args) { using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })) p.WaitForExit(); }
+        static void Exec(string file, string args) { using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })) p.WaitForExit(); }
 
         static void Serve(string name, string type, byte[] body)
         {
@@ -110,9 +110,8 @@ namespace Renravex.Tests
             try
             {
                 // Like gallery-dl: saves into the -D folder and prints each path; here two files named after the link.
-                File.WriteAllText(tool, "#!/bin/sh\nfor a; do [ \"$p\" = -D ] && d=$a; p=$a; done\nmkdir -p \"$d\"\n" +
-                    "for n in 1 2; do f=\"$d/${p##*/}_$n.jpg\"; head -c ${n}00 /dev/zero > \"$f\"; echo \"$f\"; done\n");
-                Exec("chmod", "+x \"" + tool + "\"");
+                MainWindowTests.Script(tool, "for a; do [ \"$p\" = -D ] && d=$a; p=$a; done\nmkdir -p \"$d\"\n" +
+                    "for n in 1 2; do f=\"$d/${p##*/}_$n.jpg\"; head -c ${n}00 /dev/zero > \"$f\"; echo \"$f\"; done");
                 const string link = "https://www.tiktok.com/@someone/photo/7412";
                 Item item = AddTests.Add(f, link, 3, "Download").Single();
                 Assert.True(Kit.Wait(() => item.State == State.Done, 30000), item.Error);

@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -66,10 +65,6 @@ namespace Renravex.Tests
             return new Undo(() => Environment.SetEnvironmentVariable("RENRAVEX_LICENSE_URL", Api));
         }
 
-        public static void Poke(object target, string field, object value)
-        {
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
-        }
 
         /// <summary>
         /// The main window after the licence check, with a handle. Startup counts as done: it would
@@ -78,7 +73,7 @@ namespace Renravex.Tests
         public static MainForm Main()
         {
             MainForm f = new MainForm();
-            Poke(f, "started", true);
+            Kit.Set(f, "started", true);
             // Mono takes the user profile from the real home, whatever HOME says by now.
             Kit.Get<Data>(f, "data").Settings.Folder = Path.Combine(Kit.Home, "Downloads");
             IntPtr h = f.Handle;
