@@ -111,9 +111,10 @@ class Runner
             p.OutputDataReceived += h;
             p.ErrorDataReceived += h;
             p.Start();
-            // Assigned only after Start succeeds, so a Stop that comes earlier has no process to
-            // kill.
+            // Assigned only after Start succeeds. A Stop that came earlier had no process to kill,
+            // so it is repeated here.
             process = p;
+            if (stopped) Stop();
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
             new Thread(delegate()
@@ -121,7 +122,10 @@ class Runner
                 p.WaitForExit();
                 // Success depends only on exit code 0. A tool killed by Stop exits with another
                 // code and is reported as not ok.
-                Done(p.ExitCode == 0);
+                bool ok = p.ExitCode == 0;
+                process = null;
+                p.Dispose();
+                Done(ok);
             }) { IsBackground = true }.Start();
         }
         catch (Exception e)
