@@ -121,6 +121,8 @@ namespace Renravex.Tests
                 MainWindowTests.Script(tool, "for a; do [ \"$p\" = -D ] && d=$a; p=$a; done\nmkdir -p \"$d\"\n" +
                     "for n in 1 2; do f=\"$d/${p##*/}_$n.jpg\"; head -c ${n}00 /dev/zero > \"$f\"; echo \"$f\"; done");
                 const string link = "https://www.tiktok.com/@someone/photo/7412";
+                // Pipes that earlier tests left to the collector are closed first.
+                GC.Collect(); GC.WaitForPendingFinalizers();
                 int pipes = Pipes();
                 Item item = AddTests.Add(f, link, 3, "Download").Single();
                 Assert.True(Kit.Wait(() => item.State == State.Done, 30000), item.Error);
