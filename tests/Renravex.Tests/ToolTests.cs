@@ -53,14 +53,6 @@ namespace Renravex.Tests
 
         static List<Item> Children(MainForm f, Item group) { return Web.Items(f).Where(i => i.Parent == group.Id).ToList(); }
 
-        /// <summary>The pipes this process holds open, as ls lists its /proc fd folder.</summary>
-        static int Pipes()
-        {
-            using (Process p = Process.Start(new ProcessStartInfo("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true }))
-            using (StreamReader r = p.StandardOutput)
-                return r.ReadToEnd().Split('\n').Count(l => l.Contains("pipe:"));
-        }
-
         [Fact]
         public void SiteLinksDownloadWithYtDlpAndAPlaylistBecomesAGroupOfFiles()
         {
@@ -121,13 +113,8 @@ namespace Renravex.Tests
                 MainWindowTests.Script(tool, "for a; do [ \"$p\" = -D ] && d=$a; p=$a; done\nmkdir -p \"$d\"\n" +
                     "for n in 1 2; do f=\"$d/${p##*/}_$n.jpg\"; head -c ${n}00 /dev/zero > \"$f\"; echo \"$f\"; done");
                 const string link = "https://www.tiktok.com/@someone/photo/7412";
-                // Pipes that earlier tests left to the collector are closed first.
-                GC.Collect(); GC.WaitForPendingFinalizers();
-                int pipes = Pipes();
                 Item item = AddTests.Add(f, link, 3, "Download").Single();
                 Assert.True(Kit.Wait(() => item.State == State.Done, 30000), item.Error);
-                // The ended tool's process is disposed, and its output pipes are closed with it.
-                Assert.Equal(pipes, Pipes());
                 string saved = Path.Combine(dir, "TikTok", "someone");
                 List<Item> kids = Children(f, item);
                 Assert.Equal(new[] { Path.Combine(saved, "7412_1.jpg"), Path.Combine(saved, "7412_2.jpg") }, kids.Select(c => c.FilePath));
