@@ -9,7 +9,7 @@ import struct
 import subprocess
 import sys
 
-exe = sys.argv[2] if len(sys.argv) > 2 else "bin/Debug/net48/Renravex.exe"
+exe = sys.argv[2] if len(sys.argv) > 2 else "src/Renravex/bin/Debug/net48/Renravex.exe"
 message = sys.argv[1].encode("utf-8")
 run = subprocess.run(["mono", exe, "chrome-extension://renravexstandin/"],
                      input=struct.pack("<I", len(message)) + message, capture_output=True, timeout=60)

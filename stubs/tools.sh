@@ -5,9 +5,9 @@
 # plain names too), and writes tools/versions.txt.
 # yt-dlp.exe is a small wrapper: Debian's yt-dlp is too old for --no-quiet, so it drops that one
 # option and hands the rest on.
-#   bash stubs/tools.sh [folder]      (default bin/Debug/net48/tools)
+#   bash stubs/tools.sh [folder]      (default src/Renravex/bin/Debug/net48/tools)
 set -euo pipefail
-dir=$(mkdir -p "${1:-bin/Debug/net48/tools}" && cd "${1:-bin/Debug/net48/tools}" && pwd)
+dir=$(mkdir -p "${1:-src/Renravex/bin/Debug/net48/tools}" && cd "${1:-src/Renravex/bin/Debug/net48/tools}" && pwd)
 if ! command -v yt-dlp >/dev/null || ! command -v gallery-dl >/dev/null || ! command -v ffmpeg >/dev/null; then
   apt-get install -y yt-dlp gallery-dl ffmpeg
 fi
