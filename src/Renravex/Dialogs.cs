@@ -41,11 +41,11 @@ class OptionsDialog : Dark {
 
         // Column math: the content is Width less a 24 px margin on each side, split into two
         // columns with a 20 px gap; rightX is where the second column starts.
-        int options = Width - 48;
-        int half = (options - 20) / 2;
+        int content = Width - 48;
+        int half = (content - 20) / 2;
         int rightX = 24 + half + 20;
 
-        Say(L.T("Folder រក្សាទុក", "Download folder"), 24, 84, options, true);
+        Say(L.T("Folder រក្សាទុក", "Download folder"), 24, 84, content, true);
         Field folder = FolderRow(112, s.Folder);
 
         Say(L.T("ទាញយកព្រមគ្នា", "Simultaneous downloads"), 24, 166, half, true);

@@ -366,10 +366,10 @@ namespace Renravex
                 }
                 catch (Exception) { }
             }
-            string cur2 = File.Exists(BrowserFile) ? File.ReadAllText(BrowserFile) : "";
+            string saved = File.Exists(BrowserFile) ? File.ReadAllText(BrowserFile) : "";
             string next = exe + "\n" + extVersion + "\n";
             // The file is rewritten only when its content changes.
-            if (cur2 != next)
+            if (saved != next)
             {
                 Directory.CreateDirectory(Folder);
                 File.WriteAllText(BrowserFile, next);

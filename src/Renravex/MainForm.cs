@@ -362,7 +362,7 @@ namespace Renravex {
             search = title.Search.Box;
             title.Search.Placeholder = L.T("ស្វែងរក (Ctrl+F)", "Search (Ctrl+F)");
             search.TextChanged += (s, e) => Apply();
-            title.SettingsClicked += Options_;
+            title.SettingsClicked += ShowOptions;
             title.HelpClicked += p => HelpMenu();
 
             ResumeLayout(false);
@@ -860,7 +860,7 @@ namespace Renravex {
             Changed();
         }
 
-        void Properties_(Item i) {
+        void ShowProperties(Item i) {
             using (var dlg = new PropertiesDialog(i)) dlg.ShowDialog(this);
         }
 
@@ -887,7 +887,7 @@ namespace Renravex {
             menu.Add(L.T("ផ្អាក", "Pause"), () => Pause(items), items.Any(i => i.State == State.Active || i.State == State.Queued));
             menu.Add(L.T("លុប...", "Delete..."), () => Delete(items));
             menu.Line();
-            menu.Add(L.T("ព័ត៌មាន (Properties)", "Properties"), () => Properties_(one));
+            menu.Add(L.T("ព័ត៌មាន (Properties)", "Properties"), () => ShowProperties(one));
             menu.Show(table, where);
         }
 
@@ -940,7 +940,7 @@ namespace Renravex {
             }
         }
 
-        void Options_() {
+        void ShowOptions() {
             using (var dlg = new OptionsDialog(Settings)) {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 // Settings are applied straight away; only the language and the title bar style

@@ -397,9 +397,9 @@ class Sidebar : Painted
         if (filter == 7) return i.State != State.Done;
         if (filter == 8) return i.State == State.Done;
         if (filter == 9) return false; // services are not stored as downloads at all
-        Category[] names = { Category.Video, Category.Music, Category.Image, Category.Document,
+        Category[] categories = { Category.Video, Category.Music, Category.Image, Category.Document,
             Category.Program, Category.Archive };
-        return i.Category == names[filter - 1];
+        return i.Category == categories[filter - 1];
     }
 
     private Rectangle Row(int i)

@@ -404,7 +404,7 @@ namespace Renravex.Tests
                 foreach (Check c in Kit.All(d).OfType<Check>()) c.Checked = !c.Checked;
                 Kit.Click(Kit.Button(d, "Save"));
             });
-            Assert.StartsWith("ប្តូរភាសា: ", Ask(() => Kit.Call(form, "Options_"), "ពេលក្រោយ").Single());
+            Assert.StartsWith("ប្តូរភាសា: ", Ask(() => Kit.Call(form, "ShowOptions"), "ពេលក្រោយ").Single());
             Assert.Equal(folder, Settings.Folder);
             Assert.Equal(new object[] { 3, 2, false, false, true }, new object[] { Settings.Parallel, Settings.Limit, Settings.Skip, Settings.StartWithWindows, Settings.NativeTitle });
             Assert.Equal("km", File.ReadAllText(LanguageFile));
@@ -424,7 +424,7 @@ namespace Renravex.Tests
                 Kit.All(d).OfType<Check>().Last().Checked = true;
                 Kit.Click(Kit.Button(d, "Cancel"));
             });
-            Assert.Empty(Ask(() => Kit.Call(form, "Options_")));
+            Assert.Empty(Ask(() => Kit.Call(form, "ShowOptions")));
             Assert.Equal(folder, Settings.Folder);
             Assert.False(Settings.NativeTitle);
             Kit.OnDialog<OptionsDialog>(d =>
@@ -434,7 +434,7 @@ namespace Renravex.Tests
                 Kit.All(d).OfType<Check>().Last().Checked = true;
                 Kit.Click(Kit.Button(d, "Save"));
             });
-            Assert.Equal(new[] { "Restart: The title bar changes after the app restarts." }, Ask(() => Kit.Call(form, "Options_"), "Later"));
+            Assert.Equal(new[] { "Restart: The title bar changes after the app restarts." }, Ask(() => Kit.Call(form, "ShowOptions"), "Later"));
             Assert.Equal(folder, Settings.Folder);
             Assert.Equal(0, Settings.Limit);
             Assert.True(Settings.NativeTitle);
