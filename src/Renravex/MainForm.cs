@@ -465,14 +465,14 @@ namespace Renravex {
             string q = search.Text.Trim().ToLowerInvariant();
             // Sidebar entry 9 is the services page rather than a filter; typing a search while on
             // it falls back to entry 0 so results can show.
-            if (side.Selected == 9 && q == "") {
+            if (side.Selected == Sidebar.Services && q == "") {
                 services.Visible = true; table.Visible = false; tools.Visible = false;
-                header.Title = Sidebar.Names[9]; header.Count = "";
+                header.Title = Sidebar.Names[Sidebar.Services]; header.Count = "";
                 header.Invalidate(); side.Invalidate(); services.Invalidate();
                 return;
             }
             services.Visible = false; table.Visible = true; tools.Visible = true;
-            if (side.Selected == 9) side.Selected = 0;
+            if (side.Selected == Sidebar.Services) side.Selected = 0;
             // Search is a case-insensitive substring match on title or URL; items with a null
             // title or URL are treated as empty.
             table.SetRows(data.Items.Where(i => Sidebar.Match(side.Selected, i)

@@ -396,7 +396,7 @@ class Sidebar : Painted
         if (filter == 0) return true;
         if (filter == 7) return i.State != State.Done;
         if (filter == 8) return i.State == State.Done;
-        if (filter == 9) return false; // services are not stored as downloads at all
+        if (filter == Services) return false; // services are not stored as downloads at all
         Category[] categories = { Category.Video, Category.Music, Category.Image, Category.Document,
             Category.Program, Category.Archive };
         return i.Category == categories[filter - 1];
