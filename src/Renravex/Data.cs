@@ -16,7 +16,6 @@ using System.Linq;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using static Renravex.Painted;
 namespace Renravex
 {
     /// <summary>

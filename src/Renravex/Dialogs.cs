@@ -8,19 +8,11 @@
  * form already closed or disposed just drops the result.
  */
 using System;
-using System.ComponentModel;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Media;
-using System.Runtime.InteropServices;
 using System.Threading;
-using System.Web;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace Renravex {

@@ -7,19 +7,10 @@
 namespace Renravex
 {
     using System;
-    using System.Windows.Forms;
     using System.IO;
     using System.Drawing;
-    using System.Drawing.Drawing2D;
-    using System.Security.Cryptography;
-    using System.Web;
-    using Microsoft.Win32;
     using System.Runtime.InteropServices;
-    using System.Reflection.Emit;
     using System.Reflection;
-    using System.Web.Configuration;
-    using System.Web.Script.Serialization;
-    using System.IO.Compression;
 
     static class Fonts
     {

@@ -2,8 +2,6 @@
  * Entry point that runs NativeHost.Run on an STA thread and nothing else.
  */
 using System;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace Renravex
 {

@@ -198,7 +198,7 @@ namespace Renravex
             try
             {
                 string old = BrowserSocket(portFile);
-                if (old != null) { Send(old, "Browser.close"); System.Threading.Thread.Sleep(2500); }
+                if (old != null) { Send(old, "Browser.close"); Thread.Sleep(2500); }
             }
             catch (Exception) { }
             // Deleting the port file makes the polling loop wait for the file the new browser

@@ -561,7 +561,7 @@ class Field : Panel {
 
   protected override void OnLayout (LayoutEventArgs e) {
     base.OnLayout (e);
-    int inset = (int) ( (12 * Width) / (float) Math.Max (1, Width) );
+    int inset;
     // The inset is 12 scaled by horizontal DPI, for example 18 at 144 DPI.
     using (Graphics g = CreateGraphics ()) inset = (int) (12 * g.DpiX / 96f);
 

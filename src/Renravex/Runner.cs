@@ -7,23 +7,16 @@
  * and raises Changed when the user clicks a row.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Net.Mime;
-using System.Text.RegularExpressions;
 using System.Threading;
-using System.Timers;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace Renravex {
 /// <summary>

@@ -12,13 +12,6 @@ namespace Renravex
     using System.Windows.Forms;
     using System.Drawing;
     using System.Drawing.Drawing2D;
-    using System.Security.Cryptography;
-    using System.Web;
-    using Microsoft.Win32;
-    using System.Reflection.Emit;
-    using System.Web.Configuration;
-    using System.Web.Script.Serialization;
-    using System.IO.Compression;
 
     // -----------------------------------------------------------------
     // Dark green – orange look: dark green page colours, rounded shapes,
