@@ -1,5 +1,5 @@
-// Job 5 (add links: AddDialog, its preview through MainForm.Probe, and MainForm.AddLinks) and
-// job 11 (site login: LoginDialog watching the cookie file).
+// Adding links (AddDialog, its preview through MainForm.Probe, and MainForm.AddLinks) and the site
+// login (LoginDialog watching the cookie file).
 using System;
 using System.Collections.Generic;
 using System.Linq;

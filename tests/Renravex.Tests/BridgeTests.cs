@@ -1,5 +1,5 @@
-// Jobs 12 (browser bridge through the native host), 13 (host registration, autostart) and 14
-// (single instance through Bridge.Send), with Kit.App as the running app.
+// The browser bridge through the native host, host registration and autostart, and the single
+// instance through Bridge.Send, with Kit.App as the running app.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

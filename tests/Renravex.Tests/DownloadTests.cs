@@ -1,4 +1,4 @@
-// Job 6 (direct download): items that MainForm.Pump starts on a Runner, which streams the file of a
+// Direct downloads: items that MainForm.Pump starts on a Runner, which streams the file of a
 // local server into a .part file; Kit.Wait pumps the UI thread, where the Runner reports back.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Jobs 1 and 2: the licence gate of MainForm.Main and its dialog, and the licence info dialog,
+// The licence gate of MainForm.Main and its dialog, and the licence info dialog,
 // against a licence server that holds no keys.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Jobs 3, 4, 8, 9, 10, 15 and 16, driven through the main window's own handlers, menus and dialogs.
+// The main window, driven through the main window's own handlers, menus and dialogs.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -64,7 +64,7 @@ namespace Renravex.Tests
             foreach (string f in new[] { LicenceFile, LanguageFile }) if (File.Exists(f)) File.Delete(f);
         }
 
-        // ---- Job 3: background licence check and renewal reminder ----
+        // ---- Background licence check and renewal reminder ----
 
         [Fact]
         public void RefusedLicenceCheckForgetsTheKey()
@@ -119,7 +119,7 @@ namespace Renravex.Tests
             Assert.Equal("It ends today. Buy a license to keep using ZennoVex.", Kit.Get<string>(b, "text"));
         }
 
-        // ---- Job 4: main window ----
+        // ---- Main window ----
 
         [Fact]
         public void SidebarAndSearchFilterTheListAndTheHeader()
@@ -178,7 +178,7 @@ namespace Renravex.Tests
             Assert.Equal("", Speed);
         }
 
-        // ---- Job 8: queue control ----
+        // ---- Queue control ----
 
         [Fact]
         public void QueueRunsUpToTheParallelLimit()
@@ -273,7 +273,7 @@ namespace Renravex.Tests
             Assert.Equal(State.Active, a.State);
         }
 
-        // ---- Job 9: row actions ----
+        // ---- Row actions ----
 
         [Fact]
         public void OpeningAProgramAsksFirst()
@@ -384,7 +384,7 @@ namespace Renravex.Tests
             foreach (string s in new[] { "Failed: boom", "2 KB", f.Added.ToString("yyyy-MM-dd HH:mm"), f.Url, dir, "boom" }) Assert.Contains(s, shown);
         }
 
-        // ---- Job 10: settings ----
+        // ---- Settings ----
 
         [Fact]
         public void SettingsAreSavedAndApplied()
@@ -441,7 +441,7 @@ namespace Renravex.Tests
             Assert.False(File.Exists(LanguageFile));
         }
 
-        // ---- Job 15: tray ----
+        // ---- Tray ----
 
         [Fact]
         public void ClosingHidesToTheTrayWithTheHintOnce()
@@ -480,7 +480,7 @@ namespace Renravex.Tests
             Assert.Equal(State.Paused, run.State);
         }
 
-        // ---- Job 16: help menu ----
+        // ---- Help menu ----
 
         [Fact]
         public void HelpMenuShowsHowToExtensionLogAndAbout()
@@ -538,7 +538,7 @@ namespace Renravex.Tests
             Assert.StartsWith(Kit.Home, Store.Dir);
             File.Delete(Path.Combine(Store.Dir, "downloads.json"));
             foreach (Form b in Balloons()) b.Close();
-            // A question box nobody answers is closed after 3-6 s, so a broken job fails instead of hanging.
+            // A question box nobody answers is closed after 3-6 s, so a broken test fails instead of hanging.
             var seen = new HashSet<Form>();
             net = new Timer { Interval = 3000 };
             net.Tick += delegate { foreach (Msg m in Application.OpenForms.OfType<Msg>().Where(f => f.Visible).ToList()) if (!seen.Add(m)) m.DialogResult = DialogResult.Cancel; };

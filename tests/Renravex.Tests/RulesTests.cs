@@ -1,4 +1,4 @@
-// The rules the jobs rest on: link patterns, tool command quoting, probe parsing, file names,
+// The rules the downloads and the licence gate rest on: link patterns, tool command quoting, probe parsing, file names,
 // licence answers and the site cookie file.
 using System;
 using System.Collections.Generic;

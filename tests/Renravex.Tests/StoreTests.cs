@@ -1,4 +1,4 @@
-// Job 20: downloads.json in Store.Dir, as MainForm loads it at start and saves it after changes.
+// The saved list: downloads.json in Store.Dir, as MainForm loads it at start and saves it after changes.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,6 +1,6 @@
-// Job 7 (site and gallery download): links added through MainForm.AddLinks, which Pump hands to a
+// Site and gallery downloads: links added through MainForm.AddLinks, which Pump hands to a
 // Runner running the real yt-dlp of Engine.Tools on pages of the tests' own server; only gallery-dl,
-// whose sites are out of reach, is a stand-in. Job 18 (tool setup) on the real tools.
+// whose sites are out of reach, is a stand-in. Tool setup on the real tools.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

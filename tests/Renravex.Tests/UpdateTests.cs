@@ -1,4 +1,4 @@
-// Job 17 (app update: Updater, UpdateDialog, MainForm.CheckUpdate) and job 19 (promos and their
+// The app update (Updater, UpdateDialog, MainForm.CheckUpdate) and the promos (and their
 // cards, as Kit.App's Startup fetched them), against the test's own maker's server.
 using System;
 using System.Collections.Concurrent;
